@@ -1,0 +1,8 @@
+namespace Galsaria.Core;
+public enum GestureAction
+{
+    Translate,
+    TranslateInto,
+    Correct,
+    RewriteAs,
+}

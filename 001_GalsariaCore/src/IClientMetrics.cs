@@ -1,0 +1,5 @@
+namespace Galsaria.Core;
+public interface IClientMetrics
+{
+    void Record(ClientMetricEvent metric);
+}

@@ -1,0 +1,7 @@
+namespace Galsaria.Core;
+public enum PasteReader
+{
+    Target,
+    NoWindow,
+    Other,
+}

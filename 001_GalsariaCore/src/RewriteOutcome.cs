@@ -1,0 +1,10 @@
+namespace Galsaria.Core;
+public enum RewriteOutcome
+{
+    Applied,
+    Copied,
+    NotPasted,
+    Mismatched,
+    Stopped,
+    Error,
+}

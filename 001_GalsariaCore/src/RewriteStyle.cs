@@ -1,0 +1,8 @@
+namespace Galsaria.Core;
+public enum RewriteStyle
+{
+    Professional,
+    Concise,
+    Clearer,
+    Email,
+}

@@ -1,0 +1,6 @@
+namespace Galsaria.Core;
+public enum UpdateCheckKind
+{
+    Background,
+    Manual,
+}
