@@ -170,7 +170,7 @@ public sealed class Account
         string page = _connection.Address("login").AbsoluteUri;
         string begin = $"{page}?state={state}&code_challenge={challenge}&redirect_uri={Uri.EscapeDataString(redirectUri)}";
 
-        return new SignInAttempt(Address: new Uri(begin), State: state, CodeVerifier: verifier, RedirectUri: redirectUri);
+        return new SignInAttempt(Url: new Uri(begin), State: state, CodeVerifier: verifier, RedirectUri: redirectUri);
     }
 
     /// <summary>

@@ -101,6 +101,15 @@ public sealed class DemoCoach
 
     public DemoHint? Interrupt() => Reset() ? new DemoHint.Interrupted() : null;
 
+    /// <summary>Drops the press and the pending tap; true when either was there.</summary>
+    private bool Reset()
+    {
+        var pending = _press is not null || _lastTap is not null;
+        _press = null;
+        _lastTap = null;
+        return pending;
+    }
+
     // ── Events ──────────────────────────────────────────────────────────────────────────────
 
     private DemoHint? Down(TriggerSide side, double at)
@@ -148,7 +157,7 @@ public sealed class DemoCoach
         if (held > MaxHold)
         {
             _lastTap = null;
-            return Kind == DemoKind.TapTwice ? new DemoHint.TooSlow() : new DemoHint.HoldLonger();
+            return Kind == DemoKind.DoubleTap ? new DemoHint.TooSlow() : new DemoHint.HoldLonger();
         }
 
         // A tap — and if the press was armed, it is the second of two.
@@ -161,5 +170,5 @@ public sealed class DemoCoach
     /// names the side used.
     /// </summary>
     private DemoHint LoneTapHint(TriggerSide side) =>
-        side == Side ? (Kind == DemoKind.TapTwice ? new DemoHint.TapTwice() : new DemoHint.HoldLonger()) : new DemoHint.WrongSide(side);
+        side == Side ? (Kind == DemoKind.DoubleTap ? new DemoHint.TapTwice() : new DemoHint.HoldLonger()) : new DemoHint.WrongSide(side);
 }

@@ -5,5 +5,5 @@ public interface ITargetProbe
 {
     WindowFacts Window();
 
-    Task<FocusFacts> Focus();
+    Task<FocusFacts?> Focus();
 }

@@ -199,7 +199,7 @@ public sealed class JobQueue
 
         var isTranslation = rewrite is Rewrite.Translate or Rewrite.TranslateInto;
         var kind = KindOf(rewrite);
-        var job = new RunningJob(_chips.Show(isTranslation ? new ChipState.Translating() : new ChipState.Correcting(), at.At), () => _log.Write(LogLevel.Information, Category, "job.stopped", LogField.Of("kind", kind)), outcome => _metrics?.Record(ClientMetricEvent.Rewrite(rewrite, outcome, _clock.GetElapsedTime(started))));
+        var job = new RunningJob(_chips.Show(isTranslation ? new ChipState.Translating() : new ChipState.Correcting(), at.At), () => _log.Write(LogLevel.Info, Category, "job.stopped", LogField.Of("kind", kind)), outcome => _metrics?.Record(ClientMetricEvent.Rewrite(rewrite, outcome, _clock.GetElapsedTime(started))));
 
         // The chip offers a stop for as long as the request is running.
         job.Chip.OfferStop(job.Stop);
@@ -212,7 +212,7 @@ public sealed class JobQueue
             var original = Reverted(selection);
             if (original is not null)
             {
-                _log.Write(LogLevel.Information, Category, "job.reverted", LogField.Of("kind", kind));
+                _log.Write(LogLevel.Info, Category, "job.reverted", LogField.Of("kind", kind));
                 await Deliver(original, selection, at, job, kind, false).ConfigureAwait(false);
                 return;
             }
@@ -224,7 +224,7 @@ public sealed class JobQueue
         try
         {
             reply = await _model.Reply(rewrite, selection, job.Stopping).ConfigureAwait(false);
-            _log.Write(LogLevel.Information, Category, "job.reply", LogField.Of("kind", kind), LogField.Of("model", ModelName), LogField.Of("latencyMs", (long?)_clock.GetElapsedTime(asked).TotalMilliseconds), LogField.Of("inputTokens", (long?)reply.InputTokens),LogField.Of("outputTokens", (long?)reply.OutputTokens),LogField.Of("upstreamFirstByteMs", (long?)reply.ModelFirstByteMs),LogField.Of("upstreamMs", (long?)reply.ModelMs));
+            _log.Write(LogLevel.Info, Category, "job.reply", LogField.Of("kind", kind), LogField.Of("model", ModelName), LogField.Of("latencyMs", (long?)_clock.GetElapsedTime(asked).TotalMilliseconds), LogField.Of("inputTokens", (long?)reply.InputTokens),LogField.Of("outputTokens", (long?)reply.OutputTokens),LogField.Of("upstreamFirstByteMs", (long?)reply.ModelFirstByteMs),LogField.Of("upstreamMs", (long?)reply.ModelMs));
             // The reply is fitted first. Its line breaks are then matched to the selection's.
             result = LineEndings.Like(selection, ReplyFit.Fit(reply.Text, selection));
         }
@@ -283,7 +283,7 @@ public sealed class JobQueue
             }
             : (error.GetType().Name, null);
         // httpError is filled only for an HttpRequestException, with its error category.
-        _log.Write(LogLevel.Warning, Category, "job.failed", LogField.Of("kind", kind), LogField.Of("model", ModelName), LogField.Of("error", typeName), LogField.Of("status", status), LogField.Of("chip", words), LogField.Of("latencyMs", latencyMs), LogField.Of("httpError", error is System.Net.Http.HttpRequestException network ? network.HttpRequestError.ToString() : null));
+        _log.Write(LogLevel.Warn, Category, "job.failed", LogField.Of("kind", kind), LogField.Of("model", ModelName), LogField.Of("error", typeName), LogField.Of("status", status), LogField.Of("chip", words), LogField.Of("latencyMs", latencyMs), LogField.Of("httpError", error is System.Net.Http.HttpRequestException network ? network.HttpRequestError.ToString() : null));
     }
 
     /// <summary>
@@ -318,7 +318,7 @@ public sealed class JobQueue
         // one anything but success would show them an error for nothing.
         if (result == selection)
         {
-            _log.Write(LogLevel.Information, Category, "job.unchanged", LogField.Of("kind", kind));
+            _log.Write(LogLevel.Info, Category, "job.unchanged", LogField.Of("kind", kind));
             job.Report(RewriteOutcome.Applied);
             job.Finish(new ChipState.Done());
             return;
@@ -359,7 +359,7 @@ public sealed class JobQueue
         // case.
         if (outcome is { } paste)
         {
-            _log.Write(LogLevel.Information, Category, "job.paste", LogField.Of("kind", kind), LogField.Of("outcome", OutcomeOf(paste)), LogField.Of("app", LogSafe.FileName(at.File)));
+            _log.Write(LogLevel.Info, Category, "job.paste", LogField.Of("kind", kind), LogField.Of("outcome", OutcomeOf(paste)), LogField.Of("app", LogSafe.FileName(at.File)));
             job.Report(MetricOf(paste));
         }
 

@@ -7,7 +7,7 @@ namespace Galsaria.Core;
 /// <param name="ShowsCaret">Whether a text caret is blinking, which implies a text field has
 /// keyboard focus.</param>
 /// <param name="WindowClass">The Win32 class name of the foreground window.</param>
-/// <param name="Executable">The file name of its image, without the extension.</param>
+/// <param name="Executable">The file name of its image, with the extension, such as "notepad.exe".</param>
 public sealed record WindowFacts(
     NotificationState Notification,
     PixelBox Window,
@@ -30,7 +30,7 @@ public static class ForegroundGate
     {
         // Order matters: a terminal under quiet hours or presentation mode reports FullScreen
         // rather than Terminal, so IsFullScreen is true for it.
-        if (window.Notification is NotificationState.QuietHours or NotificationState.PresentationMode)
+        if (window.Notification is NotificationState.QuietTime or NotificationState.PresentationMode)
             return WindowBlock.FullScreen;
         if (IsHeld(window))
             return WindowBlock.Game;

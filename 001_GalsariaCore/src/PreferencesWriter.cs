@@ -86,7 +86,7 @@ public sealed class PreferencesWriter
                 outcome = ex;
                 // A failed save is something an unattended machine has no other way to show.
                 // Every change goes through here, so this is the single place the log can tell anyone.
-                _log.Write(LogLevel.Warning, "settings", "preferences.failed",
+                _log.Write(LogLevel.Warn, "settings", "preferences.failed",
                     [LogField.Of("op", "save"), .. LogSafe.Error(ex)]);
             }
             Report(outcome);

@@ -47,7 +47,7 @@ public static class ShowMe
         // Any kind other than TapTwice plays the long press.
         return kind switch
         {
-            DemoKind.TapTwice =>
+            DemoKind.DoubleTap =>
             [
                 new(0, Down(side), null),
                 new(Tap, Up(side), null),

@@ -171,7 +171,7 @@ public sealed class StickyKeysCover
     {
         if (_out is (var flags, _))
         {
-            _log.Write(LogLevel.Information, "sticky-keys", "stickyKeys.recovered", LogField.Of("reason", reason), Hex(flags));
+            _log.Write(LogLevel.Info, "sticky-keys", "stickyKeys.recovered", LogField.Of("reason", reason), Hex(flags));
         }
     }
 
@@ -204,7 +204,7 @@ public sealed class StickyKeysCover
             return true;
         }
 
-        _log.Write(LogLevel.Warning, "sticky-keys", "stickyKeys.putBackRefused", Hex(cleared));
+        _log.Write(LogLevel.Warn, "sticky-keys", "stickyKeys.putBackRefused", Hex(cleared));
         return false;
     }
 

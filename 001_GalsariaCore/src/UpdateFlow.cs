@@ -42,7 +42,7 @@ public sealed class UpdateFlow<TRelease> where TRelease : class {
         // for it.
         if (Staged is not null) return kind == UpdateCheckKind.Manual ? UpdateStep.Install : UpdateStep.Skip;
         if (Running is not null) {
-            if (kind == UpdateCheckKind.Automatic) return UpdateStep.Skip;
+            if (kind == UpdateCheckKind.Background) return UpdateStep.Skip;
             // A manual request joining an automatic check makes that check's outcome one the
             // player hears.
             ManualWaits = true;

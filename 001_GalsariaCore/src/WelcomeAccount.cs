@@ -14,7 +14,7 @@ public static class WelcomeAccount
         state switch
         {
             AccountState.SignedIn { Access: Access.Waitlist } => WelcomeAccountStatus.Waitlist,
-            AccountState.SignedIn { Access: Access.Ready or Access.Unknown } => WelcomeAccountStatus.Ready,
+            AccountState.SignedIn { Access: not null } => WelcomeAccountStatus.Ready,
             AccountState.SignedIn => WelcomeAccountStatus.SignedIn,
             _ => WelcomeAccountStatus.SignedOut,
         };

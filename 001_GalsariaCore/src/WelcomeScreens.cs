@@ -33,4 +33,7 @@ public static class WelcomeScreens
         WelcomeScreen.Correct, WelcomeScreen.Restyle,
         WelcomeScreen.Translate, WelcomeScreen.TranslateInto,
     ];
+
+    /// <summary>Whether the screen is one of the four practice steps.</summary>
+    public static bool IsDemoStep(this WelcomeScreen screen) => screen.Step() is not null;
 }
