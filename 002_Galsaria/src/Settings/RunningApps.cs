@@ -29,7 +29,7 @@ internal static class RunningApps
         uint own = (uint)Environment.ProcessId;
         // A set, so a process with many windows counts once.
         HashSet<uint> processes = [];
-        NativeMethods.EnumWindows((window, _) =>
+        NativeMethods.EnumWindows((window, lParam) =>
         {
             _ = NativeMethods.GetWindowThreadProcessId(window, out uint process);
             if (process != own && IsAppWindow(window)) _ = processes.Add(process);

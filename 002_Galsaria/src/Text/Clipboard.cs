@@ -301,9 +301,9 @@ internal sealed partial class SystemClipboard : IDisposable
         // clipboard without one.
         var window = NativeMethods.GetOpenClipboardWindow();
         NativeMethods.GetWindowThreadProcessId(window, out var filler);
-        var reader = window == 0 ? PasteReader.NoIdentity
-            : pending.TargetProcesses.Contains(filler) ? PasteReader.Inside
-            : PasteReader.Outside;
+        var reader = window == 0 ? PasteReader.NoWindow
+            : pending.TargetProcesses.Contains(filler) ? PasteReader.Target
+            : PasteReader.Other;
         var consult = PasteRead.Counts(reader, pending.IsSent, pending.IsChromium);
         // A request that does not count gets no text, and the format stays unrendered for the
         // target's own request.

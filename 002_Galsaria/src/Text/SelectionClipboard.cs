@@ -54,13 +54,13 @@ internal sealed class SelectionClipboard(
         var copy = await Copy(target).ConfigureAwait(false);
         if (copy is null)
         {
-            return Skipped(PasteOutcome.Unpasted, "no_second_copy");
+            return Skipped(PasteOutcome.NotPasted, "no_second_copy");
         }
 
         if (copy.Copied is not { Text: {} text } || LineCopy.IsLineCopy(copy.Copied.Formats, copy.Copied.VsCodeEditorData) || !TextMatch.Same(text, selection))
         {
             PutBack(copy);
-            return Skipped(PasteOutcome.SelectionChanged, copy.Copied?.Text is null ? "nothing_copied" : "other_text");
+            return Skipped(PasteOutcome.Mismatched, copy.Copied?.Text is null ? "nothing_copied" : "other_text");
         }
 
         if (!await TakesPaste(target.Window).ConfigureAwait(false))
@@ -85,11 +85,11 @@ internal sealed class SelectionClipboard(
             // A newer sequence means another writer got in first, so the clipboard is left alone.
             if (SystemClipboard.Sequence != copy.Copied.Sequence)
             {
-                return Skipped(PasteOutcome.Blocked, "written_before_paste");
+                return Skipped(PasteOutcome.NewerCopy, "written_before_paste");
             }
 
             PutBack(copy);
-            return Skipped(PasteOutcome.Unpasted, "clipboard_busy");
+            return Skipped(PasteOutcome.NotPasted, "clipboard_busy");
         }
 
         // Taken before the chord, so a read that comes straight after it still counts.
@@ -118,11 +118,11 @@ internal sealed class SelectionClipboard(
                     clipboard.Restore(copy.Before, ours.Sequence);
                     return PasteOutcome.Pasted;
                 case PutBackStep.KeepNewer:
-                    return Skipped(PasteOutcome.Blocked, "written_before_read");
+                    return Skipped(PasteOutcome.NewerCopy, "written_before_read");
                 default:
                     // Never read: our text stays on the clipboard and is remembered for Write.
                     Volatile.Write(ref _left, ours);
-                    return Skipped(PasteOutcome.NotPasted, "never_read");
+                    return Skipped(PasteOutcome.Unread, "never_read");
             }
         }
     });
@@ -222,11 +222,11 @@ internal sealed class SelectionClipboard(
         // Callers reach here only after text was copied, so Copied is set.
         if (SystemClipboard.Sequence != copy.Copied!.Sequence)
         {
-            return Skipped(PasteOutcome.Blocked, "written_before_paste");
+            return Skipped(PasteOutcome.NewerCopy, "written_before_paste");
         }
 
         PutBack(copy);
-        return Skipped(PasteOutcome.Unpasted, reason);
+        return Skipped(PasteOutcome.NotPasted, reason);
     }
 
     private PasteOutcome Unpasted(CopyMade copy, PendingPaste ours)
@@ -234,16 +234,16 @@ internal sealed class SelectionClipboard(
         // A value from Restore means the user's clipboard is back.
         if (clipboard.Restore(copy.Before, ours.Sequence).HasValue)
         {
-            return Skipped(PasteOutcome.Unpasted, "no_ctrl_v");
+            return Skipped(PasteOutcome.NotPasted, "no_ctrl_v");
         }
 
         if (!clipboard.IsOwn(ours))
         {
-            return Skipped(PasteOutcome.Blocked, "written_after_write");
+            return Skipped(PasteOutcome.NewerCopy, "written_after_write");
         }
 
         Volatile.Write(ref _left, ours);
-        return Skipped(PasteOutcome.Unpasted, "no_ctrl_v");
+        return Skipped(PasteOutcome.NotPasted, "no_ctrl_v");
     }
 
     private PasteOutcome Skipped(PasteOutcome outcome, string reason)
