@@ -1,9 +1,10 @@
 namespace Galsaria.Core;
 
 /// <summary>
-/// Foreground and Own are native window handles as nint, and Anchor may be null.
+/// The foreground window's handle and process id, its program's file name such as "notepad.exe",
+/// whether the window is Galsaria's own, and the caret anchor, or null.
 /// </summary>
 public interface IForegroundProbe
 {
-    (nint Foreground, nint Own, string Title, bool Eligible, Rect? Anchor) Current();
+    (nint Window, nint ProcessId, string Executable, bool IsOwn, Rect? Anchor) Current();
 }

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Runtime.InteropServices;
 using System.Windows.Automation;
 
 using Galsaria.Core;
@@ -21,6 +23,38 @@ namespace Galsaria.Text;
 internal sealed class TargetProbe : ITargetProbe
 {
     private int _reading;
+
+    /// <summary>The foreground window as the gate judges it: its boxes, pointer, caret, class and program.</summary>
+    public WindowFacts Window()
+    {
+        var window = NativeMethods.GetForegroundWindow();
+        NativeMethods.GetWindowRect(window, out var bounds);
+        NativeMethods.MonitorInfo monitor = new() { Size = (uint)Marshal.SizeOf<NativeMethods.MonitorInfo>() };
+        NativeMethods.GetMonitorInfoW(NativeMethods.MonitorFromWindow(window, NativeMethods.MonitorDefaultToNearest), ref monitor);
+
+        int left = NativeMethods.GetSystemMetrics(NativeMethods.SmXVirtualScreen);
+        int top = NativeMethods.GetSystemMetrics(NativeMethods.SmYVirtualScreen);
+        var screen = new PixelBox(left, top,
+            left + NativeMethods.GetSystemMetrics(NativeMethods.SmCxVirtualScreen),
+            top + NativeMethods.GetSystemMetrics(NativeMethods.SmCyVirtualScreen));
+
+        NativeMethods.CursorInfo cursor = new() { Size = (uint)Marshal.SizeOf<NativeMethods.CursorInfo>() };
+        var showsCursor = NativeMethods.GetCursorInfo(ref cursor) && (cursor.Flags & NativeMethods.CursorShowing) != 0;
+        // A failed read leaves an empty clip, which holds nothing.
+        NativeMethods.GetClipCursor(out var clip);
+
+        uint thread = NativeMethods.GetWindowThreadProcessId(window, out uint process);
+        NativeMethods.GuiThreadInfo gui = new() { Size = (uint)Marshal.SizeOf<NativeMethods.GuiThreadInfo>() };
+        var showsCaret = thread != 0 && NativeMethods.GetGUIThreadInfo(thread, ref gui)
+            && gui.Caret != 0 && (gui.Flags & NativeMethods.GuiCaretBlinking) != 0;
+
+        // A failed query leaves zero, which is NotificationState.Unknown.
+        NativeMethods.SHQueryUserNotificationState(out int notification);
+
+        return new WindowFacts((NotificationState)notification, Box(bounds), Box(monitor.Monitor), screen,
+            showsCursor, Box(clip), showsCaret, NativeMethods.ClassOf(window),
+            Path.GetFileName(NativeMethods.ProgramOf(process)) ?? "");
+    }
 
     public Task<FocusFacts?> Focus()
 
