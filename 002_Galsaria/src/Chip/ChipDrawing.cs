@@ -7,6 +7,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Galsaria.Core;
+using Rect = System.Windows.Rect;
 
 namespace Galsaria.Chip;
 

@@ -69,7 +69,7 @@ internal sealed class ChipWindow
         // hover only counts in correcting and translating.
         var working = state is ChipState.ReadyLeft or ChipState.ReadyRight or ChipState.Correcting or ChipState.Translating;
         var motion = Look.Animates ? Motion.Polite : Motion.Off;
-        var content = ChipDrawing.Build(state, Look.Current(lining), hasStop: working, motion: motion);
+        var content = ChipDrawing.Build(state, Look.Current(lining), isLined: working, width: null, motion: motion);
         var (screen, scale) = Anchor.Screen(selection);
         var (_, height) = Present(state, content, scale);
 
@@ -137,7 +137,7 @@ internal sealed class ChipWindow
         // The stop handler is wired only while hovered. It is clickable exactly when the window
         // stops being click-through.
         var content = ChipDrawing.Build(shown.State, Look.Current(shown.Lining),
-            hasStop: true, motion: shown.Motion, onStop: isHovered ? Stop : null);
+            isLined: true, width: null, motion: shown.Motion, stop: isHovered ? Stop : null);
         Floating.Fit(_window, content, shown.Scale);
         Floating.SetClickThrough(_window, !isHovered);
     }

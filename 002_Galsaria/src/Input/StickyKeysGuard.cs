@@ -12,7 +12,7 @@ namespace Galsaria.Input;
 internal sealed class StickyKeysGuard : IDisposable
 {
     /// <summary>Reads and writes the live Sticky Keys setting through the system API.</summary>
-    private sealed class LiveStickyKeys : IStickyKeys
+    private sealed class LiveStickyKeys : Core.IStickyKeys
     {
         public uint? Read()
         {

@@ -4,6 +4,7 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Galsaria.Core;
+using Rect = System.Windows.Rect;
 
 namespace Galsaria.Welcome;
 
