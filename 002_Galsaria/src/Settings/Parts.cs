@@ -103,7 +103,7 @@ internal static class Parts
     }
 
     /// <summary>The setting's name over its description.</summary>
-    public static StackPanel Label(string name, string? description, TextBlock? nameText = null)
+    public static StackPanel Label(string name, string? description = null, TextBlock? nameText = null)
     {
         StackPanel labels = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new(0, 0, 16, 0) };
         // Where nameText is given, it is shown in place of name as it stands, without the body

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using Galsaria.Core;
@@ -96,7 +97,7 @@ sealed class SettingsHost
 
     void Account(StackPanel pane)
     {
-        pane.Children.Add(Parts.Header(SettingsWords.Get("Account"), first: true));
+        pane.Children.Add(Parts.Header(SettingsWords.Get("Account"), isFirst: true));
         // A missing account and an account without a state both reach the developer-token case.
         switch (_account is null ? null : _accountState)
         {
@@ -150,7 +151,7 @@ sealed class SettingsHost
         column.Children.Add(Parts.Row(Parts.Label(SettingsWords.Get("SignedInAsRow")), email));
         var (mark, note) = state.Access switch
         {
-            Access.Waitlisted => ('\uE769', "Waitlist"),
+            Access.Waitlist => ('\uE769', "Waitlist"),
             Access.Tester => ('\uE930', "Tester"),
             Access.Admin => ('\uE930', "Admin"),
             Access.User => ('\uE930', "User"),
@@ -163,7 +164,7 @@ sealed class SettingsHost
         AutomationProperties.SetName(noted, SettingsWords.Format("AccessIs", SettingsWords.Get(note)));
         access.Children.Add(noted);
         column.Children.Add(Parts.Row(Parts.Label(SettingsWords.Get("Access")), access));
-        if (state.Access == Access.Waitlisted)
+        if (state.Access == Access.Waitlist)
             column.Children.Add(Id(Parts.Secondary(SettingsWords.Get("WaitlistBody")), "Account.Waitlist"));
         pane.Children.Add(Parts.Card(column));
 
@@ -179,7 +180,7 @@ sealed class SettingsHost
         var pageBody = Parts.Secondary(SettingsWords.Get("AccountPageBody"));
         pageBody.Margin = new System.Windows.Thickness(0, 4, 0, 0);
         keys.Children.Add(pageBody);
-        pane.Children.Add(Parts.Header(SettingsWords.Get("Passkeys"), first: false));
+        pane.Children.Add(Parts.Header(SettingsWords.Get("Passkeys"), isFirst: false));
         pane.Children.Add(Parts.Card(keys));
     }
 
@@ -220,14 +221,14 @@ sealed class SettingsHost
 
     void General(StackPanel pane)
     {
-        pane.Children.Add(Parts.Header(SettingsWords.Get("General"), first: true));
+        pane.Children.Add(Parts.Header(SettingsWords.Get("General"), isFirst: true));
         pane.Children.Add(Parts.Card(StartAtSignIn()));
         pane.Children.Add(Parts.Card(Tour()));
-        pane.Children.Add(Parts.Header(SettingsWords.Get("Appearance"), first: false));
+        pane.Children.Add(Parts.Header(SettingsWords.Get("Appearance"), isFirst: false));
         pane.Children.Add(Parts.Card(Parts.Row(Parts.Label(SettingsWords.Get("Lining")), Swatches())));
-        pane.Children.Add(Parts.Header(SettingsWords.Get("TurnOffIn"), first: false));
+        pane.Children.Add(Parts.Header(SettingsWords.Get("TurnOffIn"), isFirst: false));
         pane.Children.Add(TurnOffIn());
-        pane.Children.Add(Parts.Header(SettingsWords.Get("About"), first: false));
+        pane.Children.Add(Parts.Header(SettingsWords.Get("About"), isFirst: false));
         pane.Children.Add(Parts.Card(Version()));
     }
 
@@ -238,7 +239,7 @@ sealed class SettingsHost
         var toggle = Id(Parts.Switch(label, null, _launchState != LaunchAtLoginState.Off, SetLaunch), "General.StartAtSignIn");
         var column = new StackPanel();
         column.Children.Add(Parts.Row(Parts.Label(label), toggle));
-        if (_launchState == LaunchAtLoginState.RanAsAdministrator)
+        if (_launchState == LaunchAtLoginState.OffInWindows)
         {
             var sentence = Id(Parts.Secondary(SettingsWords.Get("StartupOff")), "General.StartupOff");
             var note = Parts.WarningLine(sentence, new System.Windows.Thickness(0, 4, 12, 0));
@@ -651,7 +652,7 @@ sealed class SettingsHost
                 // within one side.
                 var after = at + 1 < menu.Shown.Count ? side + ".Show." + code(menu.Shown[at + 1])
                     : at > 0 ? side + ".Show." + code(menu.Shown[at - 1]) : header;
-                var show = ShowBox(side, c, title, summary(item), shown: true, toggle: () => change(menu.With(item, shown: false), after));
+                var show = ShowBox(side, c, title, summary(item), shown: true, toggle: () => change(menu.With(item, isShown: false), after));
                 // After moving up from position p the item sits at p - 1; at 0 its Up button is
                 // disabled, so focus goes to its Down button. Moving up from 2 focuses Up, from 1
                 // focuses Down.
@@ -678,7 +679,7 @@ sealed class SettingsHost
             var item = hidden[at];
             var after = at + 1 < hidden.Count ? side + ".Show." + code(hidden[at + 1])
                 : at > 0 ? side + ".Show." + code(hidden[at - 1]) : header;
-            inside.Children.Add(Parts.Row(ShowBox(side, code(item), name(item), summary(item), shown: false, toggle: () => change(menu.With(item, shown: true), after)), null, 36));
+            inside.Children.Add(Parts.Row(ShowBox(side, code(item), name(item), summary(item), shown: false, toggle: () => change(menu.With(item, isShown: true), after)), null, 36));
         }
         var expander = new System.Windows.Controls.Expander
         {
@@ -744,19 +745,19 @@ sealed class SettingsHost
 
     void Translate(StackPanel pane)
     {
-        var offOn = !_view.ActionsOff.Contains(Core.GestureAction.TranslateDoubleTap);
+        var offOn = !_view.ActionsOff.Contains(Core.GestureAction.Translate);
         pane.Children.Add(KeyboardCard("Translate", TriggerSide.Left));
-        pane.Children.Add(Parts.Header(SettingsWords.Get("Gestures"), first: false));
-        pane.Children.Add(Gesture("Translate", "DoubleTap", "TranslateDoubleTap", Core.GestureAction.TranslateDoubleTap));
-        pane.Children.Add(Gesture("Translate", "Hold", "TranslateHold", Core.GestureAction.TranslateHold));
+        pane.Children.Add(Parts.Header(SettingsWords.Get("Gestures"), isFirst: false));
+        pane.Children.Add(Gesture("Translate", "DoubleTap", "TranslateDoubleTap", Core.GestureAction.Translate));
+        pane.Children.Add(Gesture("Translate", "Hold", "TranslateHold", Core.GestureAction.TranslateInto));
 
-        pane.Children.Add(Parts.Header(SettingsWords.Get("Languages"), first: false));
+        pane.Children.Add(Parts.Header(SettingsWords.Get("Languages"), isFirst: false));
         var grid = new StackPanel();
         grid.Children.Add(Parts.Row(Parts.Label(SettingsWords.Get("Primary")), LanguageBox("Translate.Primary", SettingsWords.Get("Primary"), _view.Primary, PickPrimary)));
         grid.Children.Add(Parts.Row(Parts.Label(SettingsWords.Get("Secondary")), LanguageBox("Translate.Secondary", SettingsWords.Get("Secondary"), _view.Secondary, PickSecondary)));
         pane.Children.Add(Parts.Card(grid));
 
-        pane.Children.Add(Parts.Header(SettingsWords.Get("WhatDoubleTapDoes"), first: false));
+        pane.Children.Add(Parts.Header(SettingsWords.Get("WhatDoubleTapDoes"), isFirst: false));
         var from = LanguageNames.Name(_view.Primary, Ui);
         var to = LanguageNames.Name(_view.Secondary, Ui);
         var panel = new StackPanel();
@@ -764,7 +765,7 @@ sealed class SettingsHost
         panel.Children.Add(Example("Translate.Example.Other", SettingsWords.Get("AnyOtherLanguage"), from));
         panel.Children.Add(Example("Translate.Example.Revert", SettingsWords.Get("SecondDoubleTap"), SettingsWords.Get("YourOriginalText"), SettingsWords.Get("RevertSentence")));
         pane.Children.Add(Parts.Card(panel));
-        pane.Children.Add(Parts.Header(SettingsWords.Get("TranslateMenu"), first: false));
+        pane.Children.Add(Parts.Header(SettingsWords.Get("TranslateMenu"), isFirst: false));
         Menu(pane, "Translate", _view.TranslateMenu, l => l.Code, l => LanguageNames.Name(l, Ui), _ => null, hid => LanguageNames.ByName(hid, Ui),
             SettingsWords.Get("TranslateMenuBody"),
             SettingsWords.Get("TranslateMenuEmpty") + (offOn ? " " + SettingsWords.Get("TranslateStill") : ""),
@@ -775,15 +776,15 @@ sealed class SettingsHost
 
     void Rewrite(StackPanel pane)
     {
-        var offOn = !_view.ActionsOff.Contains(Core.GestureAction.RewriteDoubleTap);
+        var offOn = !_view.ActionsOff.Contains(Core.GestureAction.Correct);
         pane.Children.Add(KeyboardCard("Rewrite", TriggerSide.Right));
-        pane.Children.Add(Parts.Header(SettingsWords.Get("Gestures"), first: false));
-        pane.Children.Add(Gesture("Rewrite", "DoubleTap", "RewriteDoubleTap", Core.GestureAction.RewriteDoubleTap));
-        pane.Children.Add(Gesture("Rewrite", "Hold", "RewriteHold", Core.GestureAction.RewriteHold));
+        pane.Children.Add(Parts.Header(SettingsWords.Get("Gestures"), isFirst: false));
+        pane.Children.Add(Gesture("Rewrite", "DoubleTap", "RewriteDoubleTap", Core.GestureAction.Correct));
+        pane.Children.Add(Gesture("Rewrite", "Hold", "RewriteHold", Core.GestureAction.RewriteAs));
 
-        pane.Children.Add(Parts.Header(SettingsWords.Get("WhatDoubleTapCorrects"), first: false));
+        pane.Children.Add(Parts.Header(SettingsWords.Get("WhatDoubleTapCorrects"), isFirst: false));
         pane.Children.Add(Parts.Card(Parts.Row(Parts.Body(SettingsWords.Get("Corrects")), null)));
-        pane.Children.Add(Parts.Header(SettingsWords.Get("RewriteMenu"), first: false));
+        pane.Children.Add(Parts.Header(SettingsWords.Get("RewriteMenu"), isFirst: false));
         Menu(pane, "Rewrite", _view.RewriteMenu, StyleCode, s => Chip.Words.Get(s.ToString()), s => SettingsWords.Get($"{s}Summary"), hid => hid,
             SettingsWords.Get("RewriteMenuBody"),
             SettingsWords.Get("RewriteMenuEmpty") + (offOn ? " " + SettingsWords.Get("RewriteStill") : ""),
@@ -1012,7 +1013,7 @@ sealed class SettingsHost
             var resumeText = new System.Windows.Controls.Button { Content = SettingsWords.Get("Resume") };
             var resume = Id(resumeText, "Settings.Paused.Resume");
             resume.Click += (_, _) => Change(_view with { Paused = false }, p => p.Paused = false, SelectedTab());
-            host.Children.Add(Parts.Notice('\uE769', warning: false, pausedText, SettingsWords.Get("PausedBody"), resume));
+            host.Children.Add(Parts.Notice('\uE769', isCritical: false, pausedText, SettingsWords.Get("PausedBody"), resume));
         }
         if (_saveFailed)
         {
@@ -1021,7 +1022,7 @@ sealed class SettingsHost
             var tryText = new System.Windows.Controls.Button { Content = SettingsWords.Get("TryAgain") };
             var again = Id(tryText, "Settings.SaveFailed.TryAgain");
             again.Click += (_, _) => TryAgain();
-            host.Children.Add(Parts.Notice('\uE7BA', warning: true, failedText, null, again));
+            host.Children.Add(Parts.Notice('\uE7BA', isCritical: true, failedText, null, again));
         }
 
         // Removing a notice must not leave focus stranded.

@@ -956,7 +956,7 @@ internal sealed class WelcomeHost
             text.SetResourceReference(FrameworkElement.StyleProperty, "BodyStrongTextBlockStyle");
             PanelPart.Primary(text);
             AutomationProperties.SetAutomationId(text, "SignedInAs");
-            block.Children.Add(PanelPart.WarningLine(text));
+            block.Children.Add(PanelPart.WarningLine(text, new()));
             // Mark changes the line only when it is a Grid whose first child is a TextBlock;
             // otherwise the warning look stays.
             Mark(block.Children[^1], '\uE930', "SystemFillColorSuccessBrush");
@@ -1174,7 +1174,7 @@ internal sealed class WelcomeHost
             WelcomeLineKind.Working => (WelcomeWords.Get("Status_working"), "working", '\uE72E', "TextFillColorSecondaryBrush"),
             WelcomeLineKind.Done => (DoneLine(), "done", '\uE930', "SystemFillColorSuccessBrush"),
             WelcomeLineKind.MenuEmpty => (WelcomeWords.Get("Hint_menuEmpty_" + spoken), "menuEmpty", Info, "TextFillColorSecondaryBrush"),
-            WelcomeLineKind.Disarmed => (WelcomeWords.Get("Status_notListening"), "notListening", Pointer, "SystemFillColorCautionBrush"),
+            WelcomeLineKind.NotListening => (WelcomeWords.Get("Status_notListening"), "notListening", Pointer, "SystemFillColorCautionBrush"),
             WelcomeLineKind.Hint when _hint is { } hint => (WelcomeWords.Get(hint is DemoHint.WrongSide or DemoHint.MenuEmpty ? $"Hint_{hint.Name}_{spoken}" : $"Hint_{hint.Name}"), hint.Name, '\uE7BA', "SystemFillColorCautionBrush"),
             _ => (WelcomeWords.Get(kind == DemoKind.DoubleTap ? "Tip_doubleTap" : "Tip_hold"), "tip", Lightbulb, "TextFillColorSecondaryBrush"),
         };
