@@ -90,7 +90,7 @@ sealed class FakeForeground : IForegroundProbe
     public string Executable { get; set; } = "notepad.exe";
     public bool IsOwn { get; set; }
 
-    public (nint Foreground, nint Own, string Title, bool Eligible, Rect? Anchor) Current() =>
+    public (nint Window, nint ProcessId, string Executable, bool IsOwn, Rect? Anchor) Current() =>
         (42, 7, Executable, IsOwn, new Rect(10, 10, 100, 20));
 }
 
