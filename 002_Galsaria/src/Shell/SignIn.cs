@@ -48,7 +48,7 @@ internal sealed class SignIn
     private static string KeyFor(Exception error) => error switch
     {
         TimeoutException => "SignInTimedOut",
-        HttpRequestException or System.IO.IOException => "SignInOffline",
+        System.Net.Http.HttpRequestException or System.IO.IOException => "SignInOffline",
         AccountException => "SignInRefused",
         _ => "SignInFailed",
     };
