@@ -3,9 +3,9 @@ using System.Text.Json;
 namespace Galsaria.Core;
 
 /// <summary>
-/// The user's settings, kept as a JSON file. Changes come on PreferencesWriter's thread while the
-/// interface and the rewrites read, so every member reads and writes under one lock, and the
-/// values handed out are never changed afterwards.
+/// The user's settings, kept as a JSON file that each change is saved to at once. Changes come on
+/// PreferencesWriter's thread while the interface and the rewrites read, so every member reads and
+/// writes under one lock, and the values handed out are never changed afterwards.
 /// </summary>
 public sealed class Preferences
 {
@@ -132,9 +132,11 @@ public sealed class Preferences
         lock (_gate) return value();
     }
 
+    /// <summary>Changes a value and saves the file; throws as <see cref="Save"/> does.</summary>
     private void Write(Action change)
     {
         lock (_gate) change();
+        Save();
     }
 
     private static T? Known<T>(string name) where T : struct, Enum =>

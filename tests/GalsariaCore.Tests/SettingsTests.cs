@@ -24,12 +24,12 @@ public class SettingsTests
             preferences.TranslateMenu = preferences.TranslateMenu.With(new Language("ja"), true);
             preferences.PrimaryLanguage = new Language("fr");
             preferences.WelcomeSeen = true;
-            preferences.Save();
         });
         await writer.Flush();
         var read = Preferences.Load(path, ["de-DE"]);
 
         Assert.Equal([null], edits);
+        Assert.True(File.Exists(path));
         Assert.Equal(Lining.All[^1], read.Lining);
         Assert.Equal(["Code.exe"], read.TurnOffIn);
         Assert.True(read.IsOff("code.EXE"));
@@ -52,7 +52,7 @@ public class SettingsTests
         var edits = new List<Exception?>();
         writer.Edited += edits.Add;
 
-        writer.SaveAgain();
+        writer.Edit(p => p.Paused = true);
         await writer.Flush();
         File.WriteAllText(Path.Combine(rig.Folder, "bad.json"), "{ not json");
         var fallback = Preferences.Load(Path.Combine(rig.Folder, "bad.json"), ["fr-CA"]);
