@@ -36,13 +36,14 @@ internal sealed class App : Application
         app.Run();
     }
 
-    private static string? Setting(string name) =>
-        Environment.GetEnvironmentVariable(name) is { Length: > 0 } value ? value
-        : typeof(App).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(each => each.Key == name.Replace("GALSARIA_", "Galsaria"))?.Value;
+    /// <summary>The environment variable <paramref name="variable"/>, else the assembly metadata <paramref name="metadata"/>.</summary>
+    private static string? Setting(string variable, string metadata) =>
+        Environment.GetEnvironmentVariable(variable) is { Length: > 0 } value ? value
+        : typeof(App).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(each => each.Key == metadata)?.Value;
 
     private void Begin()
     {
-        if (!Uri.TryCreate(Setting("GALSARIA_SERVER"), UriKind.Absolute, out var server))
+        if (!Uri.TryCreate(Setting("GALSARIA_SERVER", "GalsariaServer"), UriKind.Absolute, out var server))
         {
             MessageBox.Show(ShellWords.Get("NoServer"), "Galsaria");
             Shutdown();
@@ -73,7 +74,7 @@ internal sealed class App : Application
 
         // With a developer token there is no account: the token is the bearer.
         var transport = new SocketsHttpHandler();
-        var token = Setting("GALSARIA_DEVELOPER_TOKEN");
+        var token = Environment.GetEnvironmentVariable("GALSARIA_DEVELOPER_TOKEN") is { Length: > 0 } developer ? developer : null;
         var account = token is null ? new Account(server, new MemoryCredentialStore(), transport, languages, clock) : null;
         var model = account is null
             ? new GalsariaServerModel(server, transport, _ => Task.FromResult(token!), languages, clock)
