@@ -75,7 +75,7 @@ internal sealed class App : Application
         // With a developer token there is no account: the token is the bearer.
         var transport = new SocketsHttpHandler();
         var token = Environment.GetEnvironmentVariable("GALSARIA_DEVELOPER_TOKEN") is { Length: > 0 } developer ? developer : null;
-        var account = token is null ? new Account(server, new MemoryCredentialStore(), transport, languages, clock) : null;
+        var account = token is null ? new Account(server, new FileCredentialStore(Path.Combine(folder, "session")), transport, languages, clock) : null;
         var model = account is null
             ? new GalsariaServerModel(server, transport, _ => Task.FromResult(token!), languages, clock)
             : new GalsariaServerModel(server, transport, _ => account.AccessToken(), languages, clock,
