@@ -42,14 +42,14 @@ internal sealed class LongPress
         _check = new HoldCheck(admits);
     }
 
-    /// <summary>An armed hold shows the ready chip once the check admits it; a disarmed one takes it away.</summary>
+    /// <summary>An armed hold shows the ready chip once the check admits it and there is something to choose; a disarmed one takes it away.</summary>
     public async void Handle(Gesture gesture)
     {
         switch (gesture)
         {
             case Gesture.Armed(var side):
-                // False when a later arm, disarm or release overtook this verdict.
-                if (!await _check.Armed(side)) return;
+                // False when a later arm, disarm or release overtook this verdict; no choices, no chip.
+                if (!await _check.Armed(side) || _choices(side).Count == 0) return;
                 Retire();
                 _ready = new ChipWindow();
                 _ready.Show(side == TriggerSide.Left ? new ChipState.ReadyLeft() : new ChipState.ReadyRight(), _anchor(), _lining());

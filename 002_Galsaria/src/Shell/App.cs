@@ -92,8 +92,8 @@ internal sealed class App : Application
         var queue = new JobQueue(model, preferences, new SelectionClipboard(clipboard, foreground, probe, log),
             new ChipHost(ui, () => preferences.Lining), foreground, gate, clock, log, metrics);
 
-        // A hold is admitted where a double tap would run: not turned off, and a window and focus that take text.
-        Task<bool> Admits() => !preferences.IsOff(foreground.Current().Executable) && gate.AdmitsWindow()
+        // A hold is admitted where a double tap would run: not Galsaria's own window, not turned off, and a window and focus that take text.
+        Task<bool> Admits() => foreground.Current() is { IsOwn: false } front && !preferences.IsOff(front.Executable) && gate.AdmitsWindow()
             ? gate.AdmitsFocus() : Task.FromResult(false);
         var listener = new GestureListener(log);
         var hold = new LongPress(queue.Choices, Admits, () => preferences.Lining, listener.CloseMenu,
