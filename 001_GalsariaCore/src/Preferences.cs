@@ -106,8 +106,8 @@ public sealed class Preferences
         : [.. RewriteMenu.Shown.Select(style => new Rewrite.Restyle(style))];
 
     /// <summary>
-    /// Writes the file whole, through a file beside it, so a failed write leaves the last one
-    /// standing. Throws IOException or UnauthorizedAccessException when it cannot be written.
+    /// Writes the file whole. Throws IOException or UnauthorizedAccessException when it cannot be
+    /// written.
     /// </summary>
     public void Save()
     {
@@ -122,9 +122,7 @@ public sealed class Preferences
             _paused,
             _welcomeSeen));
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
-        var written = _path + ".new";
-        File.WriteAllBytes(written, JsonSerializer.SerializeToUtf8Bytes(stored, Json));
-        File.Move(written, _path, overwrite: true);
+        File.WriteAllBytes(_path, JsonSerializer.SerializeToUtf8Bytes(stored, Json));
     }
 
     private T Read<T>(Func<T> value)

@@ -30,7 +30,7 @@ public static class ShowMe
     private const double Armed = .5;
 
     /// <summary>
-    /// TapTwice plays events at 0, 0.11, 0.23 and 0.34 s. Its taps of 0.11 fit DemoCoach's 0.30 cap
+    /// DoubleTap plays events at 0, 0.11, 0.23 and 0.34 s. Its taps of 0.11 fit DemoCoach's 0.30 cap
     /// and its 0.12 gap fits the 0.35 limit. The long press releases at 0.75, inside the 0.5–2.0
     /// window.
     /// </summary>
@@ -44,7 +44,7 @@ public static class ShowMe
         KeyEvent Down(TriggerSide side) => new(Shift(side), IsUp: false, IsOwn: false);
         KeyEvent Up(TriggerSide side) => new(Shift(side), IsUp: true, IsOwn: false);
 
-        // Any kind other than TapTwice plays the long press.
+        // Any kind other than DoubleTap plays the long press.
         return kind switch
         {
             DemoKind.DoubleTap =>

@@ -392,7 +392,7 @@ internal static class NativeMethods
     [DllImport("shell32.dll")]
     public static extern int SHQueryUserNotificationState(out int state);
 
-    // The tray icon and the idle reading of the start.
+    // The tray icon and the idle reading of the updates.
 
     public const uint NimAdd = 0;
     public const uint NimDelete = 2;

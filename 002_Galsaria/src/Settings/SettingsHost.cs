@@ -235,7 +235,7 @@ sealed class SettingsHost
     StackPanel StartAtSignIn()
     {
         var label = SettingsWords.Get("StartAtSignIn");
-        // Any state except Off, including RanAsAdministrator, shows the switch as on.
+        // Any state except Off, including OffInWindows, shows the switch as on.
         var toggle = Id(Parts.Switch(label, null, _launchState != LaunchAtLoginState.Off, SetLaunch), "General.StartAtSignIn");
         var column = new StackPanel();
         column.Children.Add(Parts.Row(Parts.Label(label), toggle));
