@@ -340,7 +340,7 @@ public sealed class StickyKeysCover
 
         if (stored != storedBefore)
         {
-            return stored is not { } takenByItself || (takenByItself & Hotkey) == 0;
+            return stored is not { } takenByItself || (takenByItself & Hotkey) != 0;
         }
 
         // Stored value unchanged: theirs only after an announcement and while the flags still read

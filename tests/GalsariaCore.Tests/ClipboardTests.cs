@@ -111,10 +111,19 @@ public class ClipboardTests
         Assert.Equal(0x6u, system.Flags);
         Assert.Null(cover.NextTick);
 
+        // The store taking on the cover's own cleared value is no other writer: the flag goes back.
         now = 0.4; cover.Handle(press, true, null!);
         Assert.Equal(0x2u, system.Flags);
         system.Stored_ = 0x2;
         now = 2; cover.Tick();
+        Assert.Equal(0x6u, system.Flags);
+        Assert.Null(cover.NextTick);
+
+        // Another writer's stored value, with the hotkey flag, is left alone.
+        now = 2.1; cover.Handle(press, true, null!);
+        Assert.Equal(0x2u, system.Flags);
+        system.Stored_ = 0xE;
+        now = 4; cover.Tick();
         Assert.Equal(0x2u, system.Flags);
         Assert.Null(cover.NextTick);
     }
