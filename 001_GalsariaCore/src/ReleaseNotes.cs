@@ -22,8 +22,9 @@ public abstract record NotesBlock(string Text) {
 /// </summary>
 public static partial class ReleaseNotes {
     // ATX headings, capped at six the way CommonMark caps them; a "#" a release's own text uses
-    // mid-sentence has no space straight after it, so it never opens a heading here.
-    [GeneratedRegex(@"^\s{0,3}(#{1,6})\s+(.*?)\s*#*\s*$")]
+    // mid-sentence has no space straight after it, so it never opens a heading here. A closing run
+    // of "#" counts only after a space, so "C#" keeps its mark.
+    [GeneratedRegex(@"^\s{0,3}(#{1,6})\s+(.*?)(?:(?<=\s)#+)?\s*$")]
     private static partial Regex HeadingLine();
 
     // "-", "*" or "+", or an ordered "1." / "1)".

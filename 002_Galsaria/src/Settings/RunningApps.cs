@@ -70,13 +70,14 @@ internal static class RunningApps
         string process = Path.GetFileNameWithoutExtension(executable);
         // The lookup takes the name without its extension, so each match is checked against the
         // full file name. Every Process is disposed, including the one that matches.
+        string? found = null;
         foreach (System.Diagnostics.Process instance in System.Diagnostics.Process.GetProcessesByName(process))
         {
-            using (instance) if (NativeMethods.ProgramOf((uint)instance.Id) is { } path &&
-                string.Equals(Path.GetFileName(path), executable, StringComparison.OrdinalIgnoreCase)) return path;
+            using (instance) if (found is null && NativeMethods.ProgramOf((uint)instance.Id) is { } path &&
+                string.Equals(Path.GetFileName(path), executable, StringComparison.OrdinalIgnoreCase)) found = path;
         }
 
-        return null!;
+        return found!;
     }
 
     /// <summary>

@@ -41,13 +41,14 @@ internal sealed class PracticeText : Border
         // an empty string that equals the initial Text.
         if (text == Text && _text.Inlines.Count > 0) return;
         string previous = Text;
+        bool first = _text.Inlines.Count == 0;
         Text = text;
         _text.Inlines.Clear();
         _text.Inlines.Add(new Run(text) { Background = SystemColors.HighlightBrush, Foreground = SystemColors.HighlightTextBrush });
         FlowDirection = IsRightToLeft(language) ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
         // No change event on the first show: nothing was announced before, and readers get the
         // sentence through the Value pattern.
-        if (previous.Length > 0 && UIElementAutomationPeer.FromElement(this) is { } peer)
+        if (!first && UIElementAutomationPeer.FromElement(this) is { } peer)
             peer.RaisePropertyChangedEvent(ValuePatternIdentifiers.ValueProperty, previous, text);
     }
     protected override AutomationPeer OnCreateAutomationPeer() => new TextPeer(this);
