@@ -1,8 +1,4 @@
 namespace Galsaria.Core;
-/// <summary>
-/// What the menu's rows lead to — see WelcomeDemo.Pick.
-/// </summary>
-public enum PickResult { Applied, AlreadyIn, Ignored }
 
 /// <summary>
 /// Unknown is zero, so a default value reads as Unknown.

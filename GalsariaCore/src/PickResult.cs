@@ -1,0 +1,5 @@
+namespace Galsaria.Core;
+/// <summary>
+/// What the menu's rows lead to — see WelcomeDemo.Pick.
+/// </summary>
+public enum PickResult { Applied, AlreadyIn, Ignored }
