@@ -241,7 +241,7 @@ public sealed class ClientMetrics : IClientMetrics, IDisposable
                 var stalls = Interlocked.Exchange(ref _stalls, 0);
                 if (stalls > 0)
                 {
-                    Enqueue(new ClientMetricEvent.HookStall(Math.Min(stalls, 10_000)));
+                    Enqueue(new ClientMetricEvent.HookStall(Math.Min(stalls, ClientMetricEvent.MaxStalls)));
                 }
                 if (_queue.Count == 0)
                 {

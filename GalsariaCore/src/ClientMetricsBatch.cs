@@ -158,15 +158,15 @@ public sealed record ClientMetricsBatch(
                 if (Text(rewrite, "rewriteKind") is not { } rewriteKind
                     || !RewriteKinds.Contains(rewriteKind)
                     || Parse<RewriteOutcome>(Text(rewrite, "outcome")) is not { } outcome
-                    || Count(rewrite, "durationMs", 0, 600_000) is not { } duration)
+                    || Count(rewrite, "durationMs", 0, ClientMetricEvent.MaxDurationMs) is not { } duration)
                 {
                     return null;
                 }
                 return new ClientMetricEvent.RewriteEnded(rewriteKind, outcome, duration);
 
             case "hookStall" when Fields(item, "kind", "count") is { } stall:
-                // Send caps its accumulated stall count at this same 10,000.
-                if (Count(stall, "count", 1, 10_000) is not { } number)
+                // Send caps its accumulated stall count at this same MaxStalls.
+                if (Count(stall, "count", 1, ClientMetricEvent.MaxStalls) is not { } number)
                 {
                     return null;
                 }

@@ -8,7 +8,7 @@ namespace Galsaria.Core;
 public sealed class KeyMapper
 {
     /// <summary>
-    /// These two must match the Shift entries in Modifiers and in SideOf.
+    /// The virtual keys of the left and right Shift.
     /// </summary>
     private const int LeftShift = 0xA0;
     private const int RightShift = 0xA1;
@@ -16,7 +16,7 @@ public sealed class KeyMapper
     /// <summary>
     /// The virtual keys that count as modifiers: both Shift, Control, Alt and Windows keys.
     /// </summary>
-    public static IReadOnlyList<int> Modifiers { get; } = [0xA0, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5, 0x5B, 0x5C];
+    public static IReadOnlyList<int> Modifiers { get; } = [LeftShift, RightShift, 0xA2, 0xA3, 0xA4, 0xA5, 0x5B, 0x5C];
 
     /// <summary>
     /// Any side other than Left maps to right Shift.
@@ -89,8 +89,8 @@ public sealed class KeyMapper
     /// </returns>
     private static TriggerSide? SideOf(int virtualKey) => virtualKey switch
     {
-        0xA0 => TriggerSide.Left,
-        0xA1 => TriggerSide.Right,
+        LeftShift => TriggerSide.Left,
+        RightShift => TriggerSide.Right,
         _ => null
     };
 }
