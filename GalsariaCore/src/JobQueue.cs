@@ -119,10 +119,9 @@ public sealed class JobQueue
     }
 
     /// <summary>
-    /// The third item of the foreground snapshot is the window's executable file. Whether the
-    /// worker is off is judged per program.
+    /// Whether the worker is off is judged per program, by the foreground window's executable file.
     /// </summary>
-    private bool IsOff() => _preferences.IsOff(_foreground.Current().Item3);
+    private bool IsOff() => _preferences.IsOff(_foreground.Current().Executable);
 
     /// <summary>
     /// Runs the request only while the worker is on, the action is enabled and the target
@@ -158,8 +157,8 @@ public sealed class JobQueue
         // Metrics time the whole request, including the wait for the lane. Log latency uses asked
         // below, which covers only the model call.
         var started = _clock.GetTimestamp();
-        (nint Handle, nint Pid, string File, bool In, Rect? At) at = _foreground.Current();
-        if (at.In)
+        (nint Window, nint ProcessId, string Executable, bool IsOwn, Rect? Anchor) at = _foreground.Current();
+        if (at.IsOwn)
         {
             return;
         }
@@ -188,10 +187,10 @@ public sealed class JobQueue
 
         if (string.IsNullOrWhiteSpace(selection))
         {
-            if (at.At is not null)
+            if (at.Anchor is not null)
             {
                 // This is shown and finished at once. It is a notice only and offers no stop.
-                _chips.Show(new ChipState.NothingSelected(), at.At).Finish(new ChipState.NothingSelected());
+                _chips.Show(new ChipState.NothingSelected(), at.Anchor).Finish(new ChipState.NothingSelected());
             }
 
             return;
@@ -199,7 +198,7 @@ public sealed class JobQueue
 
         var isTranslation = rewrite is Rewrite.Translate or Rewrite.TranslateInto;
         var kind = KindOf(rewrite);
-        var job = new RunningJob(_chips.Show(isTranslation ? new ChipState.Translating() : new ChipState.Correcting(), at.At), () => _log.Write(LogLevel.Info, Category, "job.stopped", LogField.Of("kind", kind)), outcome => _metrics?.Record(ClientMetricEvent.Rewrite(rewrite, outcome, _clock.GetElapsedTime(started))));
+        var job = new RunningJob(_chips.Show(isTranslation ? new ChipState.Translating() : new ChipState.Correcting(), at.Anchor), () => _log.Write(LogLevel.Info, Category, "job.stopped", LogField.Of("kind", kind)), outcome => _metrics?.Record(ClientMetricEvent.Rewrite(rewrite, outcome, _clock.GetElapsedTime(started))));
 
         // The chip offers a stop for as long as the request is running.
         job.Chip.OfferStop(job.Stop);
@@ -297,7 +296,7 @@ public sealed class JobQueue
         _ => RewriteOutcome.Copied
     };
 
-    private async Task Deliver(string result, string selection, (nint Handle, nint Pid, string File, bool In, Rect? At) at, RunningJob job, string kind, bool remember)
+    private async Task Deliver(string result, string selection, (nint Window, nint ProcessId, string Executable, bool IsOwn, Rect? Anchor) at, RunningJob job, string kind, bool remember)
     {
         // A result must not replace a chip the user has already dismissed.
         if (job.IsStopped)
@@ -359,7 +358,7 @@ public sealed class JobQueue
         // case.
         if (outcome is { } paste)
         {
-            _log.Write(LogLevel.Info, Category, "job.paste", LogField.Of("kind", kind), LogField.Of("outcome", OutcomeOf(paste)), LogField.Of("app", LogSafe.FileName(at.File)));
+            _log.Write(LogLevel.Info, Category, "job.paste", LogField.Of("kind", kind), LogField.Of("outcome", OutcomeOf(paste)), LogField.Of("app", LogSafe.FileName(at.Executable)));
             job.Report(MetricOf(paste));
         }
 
@@ -381,11 +380,11 @@ public sealed class JobQueue
         }
     }
 
-    private static bool IsSameField((nint Handle, nint Pid, string File, bool In, Rect? At) now, (nint Handle, nint Pid, string File, bool In, Rect? At) at)
+    private static bool IsSameField((nint Window, nint ProcessId, string Executable, bool IsOwn, Rect? Anchor) now, (nint Window, nint ProcessId, string Executable, bool IsOwn, Rect? Anchor) at)
     {
         // Only the window handle and process count. A changed file name or position does not make
         // it a different field.
-        return !now.In && now.Handle == at.Handle && now.Pid == at.Pid;
+        return !now.IsOwn && now.Window == at.Window && now.ProcessId == at.ProcessId;
     }
 
     private TimeSpan Now => _clock.GetElapsedTime(_started);
