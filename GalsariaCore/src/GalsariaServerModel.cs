@@ -230,21 +230,21 @@ public sealed class GalsariaServerModel : ITextModel
         {
             // The event data arrives as a string, and Parse takes bytes, so it is encoded back to
             // UTF-8.
-            var event_ = Encoding.UTF8.GetBytes(item.Data);
+            var payload = Encoding.UTF8.GetBytes(item.Data);
             switch (item.EventType)
             {
                 case "delta":
-                    text.Append(Event<Delta>(event_).Text);
+                    text.Append(Event<Delta>(payload).Text);
                     break;
                 // done ends the read, and anything the stream sends after it is never consumed.
                 case "done":
-                    var done = Event<Done>(event_);
+                    var done = Event<Done>(payload);
                     return new ModelReply(
                         text.ToString(), done.InputTokens, done.OutputTokens,
                         done.UpstreamFirstByteMs, done.UpstreamMs);
                 case "error":
                     // An error code not named here reads as Upstream.
-                    throw new ModelException(Event<Failure>(event_).Code switch
+                    throw new ModelException(Event<Failure>(payload).Code switch
                     {
                         "truncated" => new ModelError.Truncated(),
                         "empty" => new ModelError.EmptyReply(),
