@@ -2,7 +2,7 @@ namespace Galsaria.Core;
 
 /// <summary>
 /// Why an account call failed — a closed set the application describes its own way.
-/// Same discipline as <see cref="LoadError"/> and <see cref="FeedbackError"/>: every
+/// Same discipline as <see cref="ModelError"/>: every
 /// failure is a value to branch on, not an exception to catch.
 /// </summary>
 public abstract record AccountError

@@ -1,6 +1,6 @@
 namespace Galsaria.Core;
 
-/// <summary>Tracks arm/release for hold-to-talk with a generation counter.</summary>
+/// <summary>Tracks arm/release for the hold menu with a generation counter.</summary>
 /// <remarks>
 /// Each arm, disarm and release starts a new generation, so a verdict that arrives after a
 /// later press or disarm is discarded.

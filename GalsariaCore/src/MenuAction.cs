@@ -1,7 +1,7 @@
 namespace Galsaria.Core;
 
 /// <summary>
-/// Everything the knob menu can be told to do by a key.
+/// Everything the hold menu can be told to do by a key.
 /// </summary>
 public abstract record MenuAction
 {

@@ -1,7 +1,7 @@
 namespace Galsaria.Core;
 
 /// <summary>
-/// The pure decision behind the knob menu's keyboard: given one physical key event, decide whether
+/// The pure decision behind the hold menu's keyboard: given one physical key event, decide whether
 /// the key is swallowed, and from it what to do. Isolated from Win32 so it can be tested.
 ///
 /// While the menu is open its keys are kept from the window beneath. Ctrl, Alt and Win always pass

@@ -1,6 +1,6 @@
 namespace Galsaria.Core;
 
-/// <summary>Identifies one monkey run.</summary>
+/// <summary>Identifies one run or menu of the welcome demo.</summary>
 public readonly record struct RunToken
 {
     private readonly int _value;

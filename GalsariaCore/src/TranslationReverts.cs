@@ -3,7 +3,7 @@ namespace Galsaria.Core;
 using System.Collections.Generic;
 
 /// <summary>
-/// What Undo translating can put back: the text the player had in a field before each translation,
+/// What Undo translating can put back: the text the user had in a field before each translation,
 /// keyed by the translation's normalized text and kept for <see cref="Lifetime"/>.
 /// When the same translation is recorded again from a different original, its entry keeps no original,
 /// so asking about it reports that there is nothing to undo.

@@ -4,7 +4,7 @@ namespace Galsaria.Core;
 /// <summary>
 /// Whether an update is on the way, apart from which asset it is. The stage decides both when a check
 /// may run, so one in flight is never joined or started twice, and when an install may begin: the
-/// player waiting on "Check for updates" while the query runs earns the dialog when it turns up.
+/// user waiting on "Check for updates" while the query runs earns the dialog when it turns up.
 /// Pure, like <see cref="UpdateInstallMoment"/>.
 /// </summary>
 public sealed class UpdateFlow<TRelease> where TRelease : class {
@@ -44,7 +44,7 @@ public sealed class UpdateFlow<TRelease> where TRelease : class {
         if (Running is not null) {
             if (kind == UpdateCheckKind.Background) return UpdateStep.Skip;
             // A manual request joining an automatic check makes that check's outcome one the
-            // player hears.
+            // user hears.
             ManualWaits = true;
             return UpdateStep.Join;
         }
@@ -63,12 +63,12 @@ public sealed class UpdateFlow<TRelease> where TRelease : class {
 
     /// <summary>
     /// The running check came back up to date or failed. Reports whether a manual request was waiting,
-    /// since that is the only one that may tell the player.
+    /// since that is the only one that may tell the user.
     /// </summary>
     public bool Ended() => End();
 
     /// <summary>
-    /// The player backed out of the prompt, so no manual request waits any longer; the staged update stays.
+    /// The user backed out of the prompt, so no manual request waits any longer; the staged update stays.
     /// </summary>
     public void Dismissed() => ManualWaits = false;
 

@@ -12,7 +12,7 @@ public abstract record UpdateInstallMoment {
     private UpdateInstallMoment() { }
 
     /// <summary>
-    /// An update installs only while nothing is in flight, no window is open, and the player is either
+    /// An update installs only while nothing is in flight, no window is open, and the user is either
     /// away or has been idle for at least <see cref="IdleThreshold"/>.
     /// </summary>
     public bool AllowsInstall(bool isBusy, bool hasOpenWindow)
@@ -34,7 +34,7 @@ public abstract record UpdateInstallMoment {
     public static readonly TimeSpan TickInterval = TimeSpan.FromMinutes(1);
 
     /// <summary>
-    /// How often the feed is asked on its own, so a player on a long session learns of a new release
+    /// How often the feed is asked on its own, so a user on a long session learns of a new release
     /// without being the one to ask.
     /// </summary>
     public static readonly TimeSpan CheckInterval = TimeSpan.FromHours(1);
