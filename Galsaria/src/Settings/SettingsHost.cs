@@ -151,11 +151,11 @@ sealed class SettingsHost
         column.Children.Add(Parts.Row(Parts.Label(SettingsWords.Get("SignedInAsRow")), email));
         var (mark, note) = state.Access switch
         {
-            Access.Waitlist => ('\uE769', "Waitlist"),
-            Access.Tester => ('\uE930', "Tester"),
-            Access.Admin => ('\uE930', "Admin"),
-            Access.User => ('\uE930', "User"),
-            _ => ('\uF142', "UnknownAccess")
+            Access.Waitlist => (Parts.Pause, "Waitlist"),
+            Access.Tester => (Parts.Completed, "Tester"),
+            Access.Admin => (Parts.Completed, "Admin"),
+            Access.User => (Parts.Completed, "User"),
+            _ => (Parts.Question, "UnknownAccess")
         };
         var access = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
         access.Children.Add(Parts.Icon(mark, 14));
@@ -186,7 +186,7 @@ sealed class SettingsHost
 
     TextBlock Link(string id, string title)
     {
-        var run = new System.Windows.Documents.Run($" {'\uE8A7'}")
+        var run = new System.Windows.Documents.Run($" {Parts.OpenInNewWindow}")
         {
             FontSize = 12
         };
@@ -397,7 +397,7 @@ sealed class SettingsHost
         var add = Id(addButton, "General.AddApp");
         var text = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         text.Children.Add(new TextBlock { Text = SettingsWords.Get("AddApp"), VerticalAlignment = System.Windows.VerticalAlignment.Center });
-        var chevron = Parts.Icon('\uE70D', 10);
+        var chevron = Parts.Icon(Parts.ChevronDown, 10);
         chevron.Margin = new System.Windows.Thickness(8, 0, 0, 0);
         text.Children.Add(chevron);
         add.Content = text;
@@ -422,13 +422,13 @@ sealed class SettingsHost
         if (icon is not null)
             column.Children.Add(new System.Windows.Controls.Image { Source = icon, Width = 20, Height = 20, VerticalAlignment = System.Windows.VerticalAlignment.Center });
         else
-            column.Children.Add(Parts.Icon('\uE737', 20));
+            column.Children.Add(Parts.Icon(Parts.App, 20));
         var text = new StackPanel { Margin = new System.Windows.Thickness(12, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
         text.Children.Add(Id(Parts.Body(name), "General.TurnOffIn." + lowered));
         if (path is not null)
             text.Children.Add(Parts.Secondary(executable));
         column.Children.Add(text);
-        var remove = Id(Parts.GlyphButton('\uE711', SettingsWords.Format("Remove", name), () => RemoveApp(executable)), "General.TurnOffIn.Remove." + lowered);
+        var remove = Id(Parts.GlyphButton(Parts.Cancel, SettingsWords.Format("Remove", name), () => RemoveApp(executable)), "General.TurnOffIn.Remove." + lowered);
         return Parts.Row(column, remove, 44);
     }
 
@@ -605,7 +605,7 @@ sealed class SettingsHost
         text.SetResourceReference(System.Windows.FrameworkElement.StyleProperty, "BodyTextBlockStyle");
         Parts.Primary(text);
         text.Inlines.Add(new System.Windows.Documents.Run(from));
-        var arrow = new System.Windows.Documents.Run($"  {'\uE72A'}  ")
+        var arrow = new System.Windows.Documents.Run($"  {Parts.Arrow}  ")
         {
             FontSize = 12
         };
@@ -656,11 +656,11 @@ sealed class SettingsHost
                 // After moving up from position p the item sits at p - 1; at 0 its Up button is
                 // disabled, so focus goes to its Down button. Moving up from 2 focuses Up, from 1
                 // focuses Down.
-                var up = Id(Parts.GlyphButton('\uE70E', SettingsWords.Format("MoveUp", title), () => change(menu.Moved(item, -1), position - 1 > 0 ? side + ".Up." + c : side + ".Down." + c)), side + ".Up." + c);
+                var up = Id(Parts.GlyphButton(Parts.ChevronUp, SettingsWords.Format("MoveUp", title), () => change(menu.Moved(item, -1), position - 1 > 0 ? side + ".Up." + c : side + ".Down." + c)), side + ".Up." + c);
                 up.IsEnabled = at > 0;
                 // After moving down from p the item sits at p + 1; Down stays enabled only while p
                 // + 2 < Count. With 4 rows, p = 1 focuses Down and p = 2 focuses Up.
-                var down = Id(Parts.GlyphButton('\uE70D', SettingsWords.Format("MoveDown", title), () => change(menu.Moved(item, 1), position + 2 < menu.Shown.Count ? side + ".Down." + c : side + ".Up." + c)), side + ".Down." + c);
+                var down = Id(Parts.GlyphButton(Parts.ChevronDown, SettingsWords.Format("MoveDown", title), () => change(menu.Moved(item, 1), position + 2 < menu.Shown.Count ? side + ".Down." + c : side + ".Up." + c)), side + ".Down." + c);
                 down.IsEnabled = at < menu.Shown.Count - 1;
                 var trailing = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
                 if (menu.NumberKey(item) is { } key)
@@ -1013,7 +1013,7 @@ sealed class SettingsHost
             var resumeText = new System.Windows.Controls.Button { Content = SettingsWords.Get("Resume") };
             var resume = Id(resumeText, "Settings.Paused.Resume");
             resume.Click += (_, _) => Change(_view with { Paused = false }, p => p.Paused = false, SelectedTab());
-            host.Children.Add(Parts.Notice('\uE769', isCritical: false, pausedText, SettingsWords.Get("PausedBody"), resume));
+            host.Children.Add(Parts.Notice(Parts.Pause, isCritical: false, pausedText, SettingsWords.Get("PausedBody"), resume));
         }
         if (_saveFailed)
         {
@@ -1022,7 +1022,7 @@ sealed class SettingsHost
             var tryText = new System.Windows.Controls.Button { Content = SettingsWords.Get("TryAgain") };
             var again = Id(tryText, "Settings.SaveFailed.TryAgain");
             again.Click += (_, _) => TryAgain();
-            host.Children.Add(Parts.Notice('\uE7BA', isCritical: true, failedText, null, again));
+            host.Children.Add(Parts.Notice(Parts.Warning, isCritical: true, failedText, null, again));
         }
 
         // Removing a notice must not leave focus stranded.

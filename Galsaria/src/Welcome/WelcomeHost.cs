@@ -935,7 +935,7 @@ internal sealed class WelcomeHost
 
     void SignInScreen(StackPanel content)
     {
-        var mark = PanelPart.Icon('\uE77B', Margin);
+        var mark = PanelPart.Icon(PanelPart.Contact, Margin);
         mark.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         if (!IsContrast) mark.Foreground = new SolidColorBrush(_look.Accent);
         content.Children.Add(mark);
@@ -959,7 +959,7 @@ internal sealed class WelcomeHost
             block.Children.Add(PanelPart.WarningLine(text, new()));
             // Mark changes the line only when it is a Grid whose first child is a TextBlock;
             // otherwise the warning look stays.
-            Mark(block.Children[^1], '\uE930', "SystemFillColorSuccessBrush");
+            Mark(block.Children[^1], PanelPart.Completed, "SystemFillColorSuccessBrush");
             return;
         }
         var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
@@ -1028,7 +1028,7 @@ internal sealed class WelcomeHost
         var item = new Grid();
         item.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         item.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
-        var mark = PanelPart.Icon('\uE77B', 20);
+        var mark = PanelPart.Icon(PanelPart.Contact, 20);
         mark.VerticalAlignment = VerticalAlignment.Top;
         mark.Margin = new(0, 0, 12, 0);
         item.Children.Add(mark);
@@ -1171,11 +1171,11 @@ internal sealed class WelcomeHost
         string spoken = side == TriggerSide.Left ? "left" : "right";
         (string text, string item, char glyph, string tone) = line switch
         {
-            WelcomeLineKind.Working => (WelcomeWords.Get("Status_working"), "working", '\uE72E', "TextFillColorSecondaryBrush"),
-            WelcomeLineKind.Done => (DoneLine(), "done", '\uE930', "SystemFillColorSuccessBrush"),
+            WelcomeLineKind.Working => (WelcomeWords.Get("Status_working"), "working", Lock, "TextFillColorSecondaryBrush"),
+            WelcomeLineKind.Done => (DoneLine(), "done", PanelPart.Completed, "SystemFillColorSuccessBrush"),
             WelcomeLineKind.MenuEmpty => (WelcomeWords.Get("Hint_menuEmpty_" + spoken), "menuEmpty", Info, "TextFillColorSecondaryBrush"),
             WelcomeLineKind.NotListening => (WelcomeWords.Get("Status_notListening"), "notListening", Pointer, "SystemFillColorCautionBrush"),
-            WelcomeLineKind.Hint when _hint is { } hint => (WelcomeWords.Get(hint is DemoHint.WrongSide or DemoHint.MenuEmpty ? $"Hint_{hint.Name}_{spoken}" : $"Hint_{hint.Name}"), hint.Name, '\uE7BA', "SystemFillColorCautionBrush"),
+            WelcomeLineKind.Hint when _hint is { } hint => (WelcomeWords.Get(hint is DemoHint.WrongSide or DemoHint.MenuEmpty ? $"Hint_{hint.Name}_{spoken}" : $"Hint_{hint.Name}"), hint.Name, PanelPart.Warning, "SystemFillColorCautionBrush"),
             _ => (WelcomeWords.Get(kind == DemoKind.DoubleTap ? "Tip_doubleTap" : "Tip_hold"), "tip", Lightbulb, "TextFillColorSecondaryBrush"),
         };
         // Announced only when the line changes, so repeated renders don't flood the reader.
