@@ -17,11 +17,6 @@ namespace Galsaria.Text;
 /// what this object writes and answers Windows' requests to render text on demand.
 internal sealed partial class SystemClipboard : IDisposable
 {
-    /// <summary>
-    /// Parent handle HWND_MESSAGE makes the window message-only. It is never shown and never
-    /// enumerated, but it still receives the clipboard messages handled in OnMessage.
-    /// </summary>
-    private const nint HwndMessage = -3;
     private const int WmRenderFormat = 0x0305;
     private const int WmRenderAllFormats = 0x0306;
     private const int WmDestroyClipboard = 0x0307;
@@ -41,7 +36,7 @@ internal sealed partial class SystemClipboard : IDisposable
 
     // Chromium keeps custom web types as one serialized blob: the key/value
     // payload of the "Chromium Web Custom MIME Data Format" clipboard format.
-    private static readonly uint ChromiumCustom = Register("Chromium Web Custom MIME Data Format");
+    private static readonly uint ChromiumCustom = Register(ChromiumCustomData.FormatName);
 
     // Marks a claim made for a staged paste.
     private static readonly uint TransientPaste = Register("GalsariaTransientPaste");
@@ -79,9 +74,10 @@ internal sealed partial class SystemClipboard : IDisposable
             dispatcher = Dispatcher.CurrentDispatcher;
             window = new HwndSource(new HwndSourceParameters("Galsaria clipboard")
             {
-                // Message-only: hidden away from the desktop and from other
-                // windows, and still enough for clipboard client messages.
-                ParentWindow = HwndMessage,
+                // Message-only (HWND_MESSAGE): never shown and never enumerated, hidden away from
+                // the desktop and from other windows, and still enough for the clipboard client
+                // messages handled in OnMessage.
+                ParentWindow = NativeMethods.MessageOnly,
                 WindowStyle = 0,
             });
             window.AddHook(OnMessage);
