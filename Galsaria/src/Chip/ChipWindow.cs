@@ -26,7 +26,7 @@ internal sealed class ChipWindow
     private const double RoomRight = 200;
     private const double HoverTolerance = 4;
 
-    /// <summary>What a later shortcut press should do (§3).</summary>
+    /// <summary>What a later shortcut press should do.</summary>
     public static string Status(ChipState state) => state switch
     {
         ChipState.ReadyLeft => "ready:left",
@@ -73,7 +73,7 @@ internal sealed class ChipWindow
         var (screen, scale) = Anchor.Screen(selection);
         var (_, height) = Present(state, content, scale);
 
-        // Above the left end of the selection, below it when there's no room above (product spec, chip section).
+        // Above the left end of the selection, below it when there's no room above.
         double pad = 8 * scale, outer = height - 2 * pad;
         double y = selection.Y - Gap * scale - outer;
         if (y < screen.Y) y = selection.Bottom + Gap * scale;
@@ -108,7 +108,7 @@ internal sealed class ChipWindow
         SetHovered(false);
     }
 
-    /// <summary>Polls the pointer to tell whether it is over the chip (§6.6).</summary>
+    /// <summary>Polls the pointer to tell whether it is over the chip.</summary>
     private void FollowPointer()
     {
         // While the fade timer runs the chip is on its way out, so the pointer never counts as
@@ -142,7 +142,7 @@ internal sealed class ChipWindow
         Floating.SetClickThrough(_window, !isHovered);
     }
 
-    /// <summary>Raises a screen-reader announcement from the chip (product spec, announcements).</summary>
+    /// <summary>Raises a screen-reader announcement from the chip.</summary>
     public void Announce(string words)
     {
         // The peer can be null, in which case no announcement is raised.
@@ -166,7 +166,7 @@ internal sealed class ChipWindow
         _hide.Start();
     }
 
-    /// <summary>Closes instead of hiding, for when the app is being replaced (§6.1).</summary>
+    /// <summary>Closes instead of hiding, for when the app is being replaced.</summary>
     public void Retire()
     {
         _isRetired = true;
@@ -205,7 +205,7 @@ internal sealed class ChipWindow
     /// <summary>Opens from the anchor edge, like the menu, unless the system asks for none.</summary>
     private static void Enter(FrameworkElement content, bool isLined, bool animates)
     {
-        if (!animates)   // §6.5: opacity transition only
+        if (!animates)   // opacity transition only
         {
             // Without scale motion the content only fades in, over 120 ms.
             content.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(120)));

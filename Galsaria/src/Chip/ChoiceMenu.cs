@@ -16,7 +16,7 @@ using Galsaria.Core;
 using Rect = Galsaria.Core.Rect;
 
 /// <summary>
-/// The choice menu (product spec, choice menu): choices in selection order, keys 1-9 for the
+/// The choice menu: choices in selection order, keys 1-9 for the
 /// first nine, a pointer grace zone between the row and the menu the keyboard switches to.
 /// </summary>
 internal sealed class ChoiceMenu
@@ -29,7 +29,7 @@ internal sealed class ChoiceMenu
     private const double ItemHeight = 32;
     private const double MinWidth = 200;
 
-    /// <summary>The stable automation id of a choice (§15).</summary>
+    /// <summary>The stable automation id of a choice.</summary>
     public static string Id(Rewrite choice) => choice switch
     {
         Rewrite.TranslateInto(var target) => target.Code,
@@ -182,7 +182,7 @@ internal sealed class ChoiceMenu
             AutomationProperties.SetAutomationId(item, Id(_choices[i]));   // stable, unlike the localised name
             item.MouseMove += (_, _) =>
             {
-                // Following a key, and any pointer left of the grace zone, are ignored (§6.5).
+                // Following a key, and any pointer left of the grace zone, are ignored.
                 if (_highlighted != index && (_hover?.Takes(Pointer()) ?? false)) Highlight(index);
             };
             item.MouseLeave += (_, _) =>
@@ -231,7 +231,7 @@ internal sealed class ChoiceMenu
         }
     }
 
-    /// <summary>One choice: a name, and its numbered key where it has one (§6.5).</summary>
+    /// <summary>One choice: a name, and its numbered key where it has one.</summary>
     private sealed class ChoiceItem : Border
     {
         private readonly Look _look;
@@ -267,7 +267,7 @@ internal sealed class ChoiceMenu
             body.Children.Add(_title);
             Child = body;
 
-            // Screen readers get the name, and the number as its accelerator key (§6.5).
+            // Screen readers get the name, and the number as its accelerator key.
             AutomationProperties.SetName(this, title);
             // A row without a number gets an empty accelerator key.
             AutomationProperties.SetAcceleratorKey(this, key ?? "");
@@ -306,10 +306,10 @@ internal sealed class ChoiceMenu
         /// <summary>Colours follow the app's own look, with the hover colours when highlighted.</summary>
         private void Paint(bool isHighlighted)
         {
-            // Unhovered items show nothing on the card, and the whole area answers either way (§6.5).
+            // Unhovered items show nothing on the card, and the whole area answers either way.
             Background = isHighlighted ? _look.Hover : Brushes.Transparent;
             _title.Foreground = isHighlighted ? _look.HoverText : _look.Text;
-            // In high contrast the key mark sits on the highlight as text; normally it is a grey accessory (§6.5).
+            // In high contrast the key mark sits on the highlight as text; normally it is a grey accessory.
             if (_key is not null) _key.Foreground = isHighlighted && _look.IsHighContrast ? _look.HoverText : _look.SecondaryText;
         }
     }

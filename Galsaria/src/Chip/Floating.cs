@@ -24,7 +24,7 @@ internal static class Floating
             Focusable = false,
         };
 
-        // Its automation id, so the system can find it (§6.5).
+        // Its automation id, so the system can find it.
         AutomationProperties.SetAutomationId(window, automationId);
 
         // EnsureHandle creates the native window before it is ever shown, so the extended styles
@@ -38,7 +38,7 @@ internal static class Floating
         return window;
     }
 
-    /// <summary>Switches click-through on a live window: working states are click-through except the stop line (product spec, chip section).</summary>
+    /// <summary>Switches click-through on a live window: working states are click-through except the stop line.</summary>
     public static void SetClickThrough(Window window, bool clickThrough)
     {
         var handle = new WindowInteropHelper(window).Handle;
