@@ -48,7 +48,7 @@ internal sealed class SelectionClipboard(
 
     public Task<PasteOutcome> PasteOverSelection(string result, string selection) => Task.Run(async () =>
     {
-        (nint Window, nint Process, string Class, bool Ours, Rect? Area) target = foreground.Current();
+        (nint Window, nint ProcessId, string Executable, bool IsOwn, Rect? Anchor) target = foreground.Current();
 
         // A second copy confirms the selection still matches before anything is overwritten.
         var copy = await Copy(target).ConfigureAwait(false);
@@ -134,9 +134,9 @@ internal sealed class SelectionClipboard(
         clipboard.Write(text, false, pending?.Text == text ? pending.Sequence : null);
     });
 
-    private async Task<CopyMade?> Copy((nint Window, nint Process, string Class, bool Ours, Rect? Area) target)
+    private async Task<CopyMade?> Copy((nint Window, nint ProcessId, string Executable, bool IsOwn, Rect? Anchor) target)
     {
-        if (target.Ours || !await KeySender.ModifiersUp().ConfigureAwait(false) || !IsInFront(target))
+        if (target.IsOwn || !await KeySender.ModifiersUp().ConfigureAwait(false) || !IsInFront(target))
         {
             return null;
         }
@@ -252,10 +252,10 @@ internal sealed class SelectionClipboard(
         return outcome;
     }
 
-    private bool IsInFront((nint Window, nint Process, string Class, bool Ours, Rect? Area) target)
+    private bool IsInFront((nint Window, nint ProcessId, string Executable, bool IsOwn, Rect? Anchor) target)
     {
-        (nint Window, nint Process, string Class, bool Ours, Rect? Area) now = foreground.Current();
-        return !now.Ours && now.Window == target.Window && now.Process == target.Process;
+        (nint Window, nint ProcessId, string Executable, bool IsOwn, Rect? Anchor) now = foreground.Current();
+        return !now.IsOwn && now.Window == target.Window && now.ProcessId == target.ProcessId;
     }
 
     private void PutBack(CopyMade copy)
