@@ -53,13 +53,13 @@ internal static class Anchor
         NativeMethods.MonitorInfo info = new() { Size = (uint)Marshal.SizeOf<NativeMethods.MonitorInfo>() };
         NativeMethods.GetMonitorInfoW(monitor, ref info);
 
-        NativeMethods.NativeRect w = info.Work;
+        NativeMethods.NativeRect area = info.Work;
         // 144 DPI gives a scale of 1.5; if the query fails, the scale is 1.
         double scale = NativeMethods.GetDpiForMonitor(monitor, NativeMethods.MdtEffectiveDpi, out uint dpiX, out _) == 0
             ? dpiX / 96d
             : 1d;
 
-        return (new Core.Rect(w.Left, w.Top, w.Right - w.Left, w.Bottom - w.Top), scale);
+        return (new Core.Rect(area.Left, area.Top, area.Right - area.Left, area.Bottom - area.Top), scale);
     }
 
     private static Core.Rect Pointer()

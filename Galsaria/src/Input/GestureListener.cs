@@ -481,9 +481,9 @@ internal sealed class GestureListener : IDisposable
     private void Feed(Gesture? gesture)
     {
         // A long press opens the menu.
-        if (gesture is Gesture.LongPress lp)
+        if (gesture is Gesture.LongPress longPress)
         {
-            this.OpenRouter(lp.Side);
+            this.OpenRouter(longPress.Side);
         }
 
         if (gesture is not null)

@@ -14,27 +14,27 @@ internal sealed class RegistryRunKey : IRunKey
 
     public string? Command(string name)
     {
-        using RegistryKey? trees = Registry.CurrentUser.OpenSubKey(Run);
-        return trees?.GetValue(name) as string;
+        using RegistryKey? key = Registry.CurrentUser.OpenSubKey(Run);
+        return key?.GetValue(name) as string;
     }
 
     public void Write(string name, string command)
     {
-        using RegistryKey trees = Registry.CurrentUser.CreateSubKey(Run);
-        trees.SetValue(name, command, RegistryValueKind.String);
+        using RegistryKey key = Registry.CurrentUser.CreateSubKey(Run);
+        key.SetValue(name, command, RegistryValueKind.String);
     }
 
     public void Delete(string name)
     {
-        using RegistryKey? trees = Registry.CurrentUser.OpenSubKey(Run, writable: true);
+        using RegistryKey? key = Registry.CurrentUser.OpenSubKey(Run, writable: true);
         // A missing key or value is not an error, so deleting twice does nothing.
-        trees?.DeleteValue(name, throwOnMissingValue: false);
+        key?.DeleteValue(name, throwOnMissingValue: false);
     }
 
     public byte[]? Approval(string name)
     {
-        using RegistryKey? trees = Registry.CurrentUser.OpenSubKey(Approved);
+        using RegistryKey? key = Registry.CurrentUser.OpenSubKey(Approved);
         // Raw bytes, or null where the key or value is absent or isn't binary.
-        return trees?.GetValue(name) as byte[];
+        return key?.GetValue(name) as byte[];
     }
 }

@@ -645,26 +645,26 @@ sealed class SettingsHost
             {
                 var item = menu.Shown[at];
                 var position = at;
-                var c = code(item);
+                var itemCode = code(item);
                 var title = name(item);
                 // Focus after a toggle goes to the next row, else the previous one, else the
                 // expander's header; ids are side + ".Show." + code, so codes must be unique
                 // within one side.
                 var after = at + 1 < menu.Shown.Count ? side + ".Show." + code(menu.Shown[at + 1])
                     : at > 0 ? side + ".Show." + code(menu.Shown[at - 1]) : header;
-                var show = ShowBox(side, c, title, summary(item), shown: true, toggle: () => change(menu.With(item, isShown: false), after));
+                var show = ShowBox(side, itemCode, title, summary(item), shown: true, toggle: () => change(menu.With(item, isShown: false), after));
                 // After moving up from position p the item sits at p - 1; at 0 its Up button is
                 // disabled, so focus goes to its Down button. Moving up from 2 focuses Up, from 1
                 // focuses Down.
-                var up = Id(Parts.GlyphButton(Parts.ChevronUp, SettingsWords.Format("MoveUp", title), () => change(menu.Moved(item, -1), position - 1 > 0 ? side + ".Up." + c : side + ".Down." + c)), side + ".Up." + c);
+                var up = Id(Parts.GlyphButton(Parts.ChevronUp, SettingsWords.Format("MoveUp", title), () => change(menu.Moved(item, -1), position - 1 > 0 ? side + ".Up." + itemCode : side + ".Down." + itemCode)), side + ".Up." + itemCode);
                 up.IsEnabled = at > 0;
                 // After moving down from p the item sits at p + 1; Down stays enabled only while p
                 // + 2 < Count. With 4 rows, p = 1 focuses Down and p = 2 focuses Up.
-                var down = Id(Parts.GlyphButton(Parts.ChevronDown, SettingsWords.Format("MoveDown", title), () => change(menu.Moved(item, 1), position + 2 < menu.Shown.Count ? side + ".Down." + c : side + ".Up." + c)), side + ".Down." + c);
+                var down = Id(Parts.GlyphButton(Parts.ChevronDown, SettingsWords.Format("MoveDown", title), () => change(menu.Moved(item, 1), position + 2 < menu.Shown.Count ? side + ".Down." + itemCode : side + ".Up." + itemCode)), side + ".Down." + itemCode);
                 down.IsEnabled = at < menu.Shown.Count - 1;
                 var trailing = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
                 if (menu.NumberKey(item) is { } key)
-                    trailing.Children.Add(NumberKey(side, c, key));
+                    trailing.Children.Add(NumberKey(side, itemCode, key));
                 up.Margin = new System.Windows.Thickness(12, 0, 4, 0);
                 trailing.Children.Add(up);
                 trailing.Children.Add(down);
@@ -745,17 +745,17 @@ sealed class SettingsHost
 
     void Translate(StackPanel pane)
     {
-        var offOn = !_view.ActionsOff.Contains(Core.GestureAction.Translate);
+        var doubleTapOn = !_view.ActionsOff.Contains(Core.GestureAction.Translate);
         pane.Children.Add(KeyboardCard("Translate", TriggerSide.Left));
         pane.Children.Add(Parts.Header(SettingsWords.Get("Gestures"), isFirst: false));
         pane.Children.Add(Gesture("Translate", "DoubleTap", "TranslateDoubleTap", Core.GestureAction.Translate));
         pane.Children.Add(Gesture("Translate", "Hold", "TranslateHold", Core.GestureAction.TranslateInto));
 
         pane.Children.Add(Parts.Header(SettingsWords.Get("Languages"), isFirst: false));
-        var grid = new StackPanel();
-        grid.Children.Add(Parts.Row(Parts.Label(SettingsWords.Get("Primary")), LanguageBox("Translate.Primary", SettingsWords.Get("Primary"), _view.Primary, PickPrimary)));
-        grid.Children.Add(Parts.Row(Parts.Label(SettingsWords.Get("Secondary")), LanguageBox("Translate.Secondary", SettingsWords.Get("Secondary"), _view.Secondary, PickSecondary)));
-        pane.Children.Add(Parts.Card(grid));
+        var column = new StackPanel();
+        column.Children.Add(Parts.Row(Parts.Label(SettingsWords.Get("Primary")), LanguageBox("Translate.Primary", SettingsWords.Get("Primary"), _view.Primary, PickPrimary)));
+        column.Children.Add(Parts.Row(Parts.Label(SettingsWords.Get("Secondary")), LanguageBox("Translate.Secondary", SettingsWords.Get("Secondary"), _view.Secondary, PickSecondary)));
+        pane.Children.Add(Parts.Card(column));
 
         pane.Children.Add(Parts.Header(SettingsWords.Get("WhatDoubleTapDoes"), isFirst: false));
         var from = LanguageNames.Name(_view.Primary, Ui);
@@ -768,7 +768,7 @@ sealed class SettingsHost
         pane.Children.Add(Parts.Header(SettingsWords.Get("TranslateMenu"), isFirst: false));
         Menu(pane, "Translate", _view.TranslateMenu, l => l.Code, l => LanguageNames.Name(l, Ui), _ => null, hid => LanguageNames.ByName(hid, Ui),
             SettingsWords.Get("TranslateMenuBody"),
-            SettingsWords.Get("TranslateMenuEmpty") + (offOn ? " " + SettingsWords.Get("TranslateStill") : ""),
+            SettingsWords.Get("TranslateMenuEmpty") + (doubleTapOn ? " " + SettingsWords.Get("TranslateStill") : ""),
             "HiddenLanguages", () => _translateHiddenOpen, opened => _translateHiddenOpen = opened,
             menu => _view with { TranslateMenu = menu },
             (preferences, menu) => preferences.TranslateMenu = menu);
@@ -776,7 +776,7 @@ sealed class SettingsHost
 
     void Rewrite(StackPanel pane)
     {
-        var offOn = !_view.ActionsOff.Contains(Core.GestureAction.Correct);
+        var doubleTapOn = !_view.ActionsOff.Contains(Core.GestureAction.Correct);
         pane.Children.Add(KeyboardCard("Rewrite", TriggerSide.Right));
         pane.Children.Add(Parts.Header(SettingsWords.Get("Gestures"), isFirst: false));
         pane.Children.Add(Gesture("Rewrite", "DoubleTap", "RewriteDoubleTap", Core.GestureAction.Correct));
@@ -787,7 +787,7 @@ sealed class SettingsHost
         pane.Children.Add(Parts.Header(SettingsWords.Get("RewriteMenu"), isFirst: false));
         Menu(pane, "Rewrite", _view.RewriteMenu, StyleCode, s => Chip.Words.Get(s.ToString()), s => SettingsWords.Get($"{s}Summary"), hid => hid,
             SettingsWords.Get("RewriteMenuBody"),
-            SettingsWords.Get("RewriteMenuEmpty") + (offOn ? " " + SettingsWords.Get("RewriteStill") : ""),
+            SettingsWords.Get("RewriteMenuEmpty") + (doubleTapOn ? " " + SettingsWords.Get("RewriteStill") : ""),
             "HiddenStyles", () => _rewriteHiddenOpen, opened => _rewriteHiddenOpen = opened,
             menu => _view with { RewriteMenu = menu },
             (preferences, menu) => preferences.RewriteMenu = menu);

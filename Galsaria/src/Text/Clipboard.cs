@@ -296,14 +296,14 @@ internal sealed partial class SystemClipboard : IDisposable
         // During WM_RENDERFORMAT this is the requester's window, or 0 when the reader opened the
         // clipboard without one.
         var window = NativeMethods.GetOpenClipboardWindow();
-        NativeMethods.GetWindowThreadProcessId(window, out var filler);
+        NativeMethods.GetWindowThreadProcessId(window, out var readerProcess);
         var reader = window == 0 ? PasteReader.NoWindow
-            : pending.TargetProcesses.Contains(filler) ? PasteReader.Target
+            : pending.TargetProcesses.Contains(readerProcess) ? PasteReader.Target
             : PasteReader.Other;
-        var consult = PasteRead.Counts(reader, pending.IsSent, pending.IsChromium);
+        var counts = PasteRead.Counts(reader, pending.IsSent, pending.IsChromium);
         // A request that does not count gets no text, and the format stays unrendered for the
         // target's own request.
-        if (!consult && !isLast)
+        if (!counts && !isLast)
         {
             return;
         }
@@ -314,7 +314,7 @@ internal sealed partial class SystemClipboard : IDisposable
             // Records the sequence number after this render's SetClipboardData, under the gate
             // together with the write.
             pending.Rendered(Sequence);
-            if (consult && !isLast)
+            if (counts && !isLast)
             {
                 pending.Read();
             }
@@ -328,16 +328,16 @@ internal sealed partial class SystemClipboard : IDisposable
     /// of them has a Chromium window class.
     private static (HashSet<uint> Processes, bool Chromium) Inside(nint window)
     {
-        NativeMethods.GetWindowThreadProcessId(window, out var filler);
+        NativeMethods.GetWindowThreadProcessId(window, out var process);
         // A set, because the target and its children often share one process.
-        var processes = new HashSet<uint> { filler };
+        var processes = new HashSet<uint> { process };
         var chromium = PasteRead.IsChromium(ClassOf(window));
         // Enumerates all descendants, not just direct children. The callback runs synchronously
         // here, so the captured locals are updated before the call returns.
         NativeMethods.EnumChildWindows(window, (child, _) =>
         {
-            NativeMethods.GetWindowThreadProcessId(child, out var inside);
-            processes.Add(inside);
+            NativeMethods.GetWindowThreadProcessId(child, out var childProcess);
+            processes.Add(childProcess);
             chromium |= PasteRead.IsChromium(ClassOf(child));
             return true;
         }, 0);

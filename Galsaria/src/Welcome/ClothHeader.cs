@@ -216,9 +216,9 @@ static class ClothHeader
             // An 18×4 tile: the base colour across all of it, then the stripe over x 9–18, giving
             // alternating 9 px bands at the hem's 4 px height.
             var tile = new DrawingGroup();
-            var base1 = WelcomeLook.Of(lining.Icon.C);
+            var baseColor = WelcomeLook.Of(lining.Icon.C);
             var stripe = WelcomeLook.Of(Lining.Stripe);
-            tile.Children.Add(new GeometryDrawing(new SolidColorBrush(base1), null,
+            tile.Children.Add(new GeometryDrawing(new SolidColorBrush(baseColor), null,
                 new RectangleGeometry(new Rect(0, 0, 18, 4))));
             tile.Children.Add(new GeometryDrawing(new SolidColorBrush(stripe), null,
                 new RectangleGeometry(new Rect(9, 0, 9, 4))));

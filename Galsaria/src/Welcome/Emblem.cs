@@ -57,7 +57,7 @@ static class Emblem
 
         // Luminance above 0.5 counts as light; a mid grey 0x808080 gives about 0.216, so it gets
         // white threads.
-        var leftLight = Luminance(lining.Icon.C) > 0.5;
+        var liningIsLight = Luminance(lining.Icon.C) > 0.5;
         var threadBase = isDark ? Colors.White : Color.FromRgb(0x28, 0x24, 0x1c);
 
         // Cloth.
@@ -123,10 +123,10 @@ static class Emblem
                     }, glow, shade) { MappingMode = BrushMappingMode.Absolute } });
         }
         // The woven band: dark threads on a light lining, white ones on a dark lining.
-        clipped.Children.Add(new Path { Data = Band, Fill = WeaveBrush(leftLight ? Color.FromRgb(0x28, 0x24, 0x1c) : Colors.White, leftLight ? 0.11 : 0.09) });
+        clipped.Children.Add(new Path { Data = Band, Fill = WeaveBrush(liningIsLight ? Color.FromRgb(0x28, 0x24, 0x1c) : Colors.White, liningIsLight ? 0.11 : 0.09) });
         // The hem stitch: black over a lighter band, white over a darker one.
         clipped.Children.Add(new Path { Data = HemLine,
-            Stroke = new SolidColorBrush(leftLight
+            Stroke = new SolidColorBrush(liningIsLight
                 ? Color.FromArgb(36, 0, 0, 0)
                 : Color.FromArgb(isDark ? (byte)51 : (byte)82, 255, 255, 255)),
             StrokeThickness = 4 });
@@ -141,10 +141,10 @@ static class Emblem
 
     static Rectangle Fill(Rect rect, System.Windows.Media.Brush brush)
     {
-        var r = new Rectangle { Width = rect.Width, Height = rect.Height, Fill = brush };
-        Canvas.SetLeft(r, rect.X);
-        Canvas.SetTop(r, rect.Y);
-        return r;
+        var rectangle = new Rectangle { Width = rect.Width, Height = rect.Height, Fill = brush };
+        Canvas.SetLeft(rectangle, rect.X);
+        Canvas.SetTop(rectangle, rect.Y);
+        return rectangle;
     }
 
     static DrawingBrush WeaveBrush(Color thread, double alpha)

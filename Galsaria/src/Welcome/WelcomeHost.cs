@@ -168,7 +168,7 @@ internal sealed class WelcomeHost
     /// False before the handle exists and after close. Otherwise true only while this window is the
     /// foreground window.
     /// </summary>
-    public bool IsListeningNow { get { var h = Volatile.Read(ref _hwnd); return h != 0 && NativeMethods.GetForegroundWindow() == h; } }
+    public bool IsListeningNow { get { var hwnd = Volatile.Read(ref _hwnd); return hwnd != 0 && NativeMethods.GetForegroundWindow() == hwnd; } }
     bool IsListening => _window is not null && IsListeningNow;
 
     Lining Lining => _preferences.Lining;
