@@ -16,7 +16,6 @@ using Galsaria.Input;
 using Galsaria.Settings;
 using Galsaria.Shell;
 using Glyph = Galsaria.Settings.Glyph;
-using PanelPart = Galsaria.Settings.Parts;
 
 namespace Galsaria.Welcome;
 
@@ -899,13 +898,13 @@ internal sealed class WelcomeHost
         var line = new Grid { Margin = new(0, 12, 0, 0), MinHeight = 40 };
         line.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         line.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
-        _statusGlyph = PanelPart.Icon(Info);
+        _statusGlyph = Parts.Icon(Info);
         _statusGlyph.VerticalAlignment = VerticalAlignment.Top;
         _statusGlyph.Margin = new(0, 2, 8, 0);
         line.Children.Add(_statusGlyph);
         _status = new() { TextWrapping = TextWrapping.Wrap };
         _status.SetResourceReference(FrameworkElement.StyleProperty, "BodyTextBlockStyle");
-        PanelPart.Primary(_status);
+        Parts.Primary(_status);
         AutomationProperties.SetAutomationId(_status, "WelcomeStatus");
         AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Polite);
         Grid.SetColumn(_status, 1);
@@ -935,7 +934,7 @@ internal sealed class WelcomeHost
 
     void SignInScreen(StackPanel content)
     {
-        var mark = PanelPart.Icon(PanelPart.Contact, Margin);
+        var mark = Parts.Icon(Parts.Contact, Margin);
         mark.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         if (!IsContrast) mark.Foreground = new SolidColorBrush(_look.Accent);
         content.Children.Add(mark);
@@ -954,12 +953,12 @@ internal sealed class WelcomeHost
             string email = signedIn.Email is null ? WelcomeWords.Get("SignedInUnknown") : WelcomeWords.Format("SignedInAs", signedIn.Email);
             var text = new TextBlock { Text = email, TextWrapping = TextWrapping.Wrap };
             text.SetResourceReference(FrameworkElement.StyleProperty, "BodyStrongTextBlockStyle");
-            PanelPart.Primary(text);
+            Parts.Primary(text);
             AutomationProperties.SetAutomationId(text, "SignedInAs");
-            block.Children.Add(PanelPart.WarningLine(text, new()));
+            block.Children.Add(Parts.WarningLine(text, new()));
             // Mark changes the line only when it is a Grid whose first child is a TextBlock;
             // otherwise the warning look stays.
-            Mark(block.Children[^1], PanelPart.Completed, "SystemFillColorSuccessBrush");
+            Mark(block.Children[^1], Parts.Completed, "SystemFillColorSuccessBrush");
             return;
         }
         var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
@@ -988,7 +987,7 @@ internal sealed class WelcomeHost
             var alert = Prose(failure, false);
             AutomationProperties.SetAutomationId(alert, "SignInFailure");
             AutomationProperties.SetLiveSetting(alert, AutomationLiveSetting.Assertive);
-            block.Children.Add(PanelPart.WarningLine(alert, new(0, 12, 0, 0)));
+            block.Children.Add(Parts.WarningLine(alert, new(0, 12, 0, 0)));
         }
     }
 
@@ -1028,14 +1027,14 @@ internal sealed class WelcomeHost
         var item = new Grid();
         item.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         item.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
-        var mark = PanelPart.Icon(PanelPart.Contact, 20);
+        var mark = Parts.Icon(Parts.Contact, 20);
         mark.VerticalAlignment = VerticalAlignment.Top;
         mark.Margin = new(0, 0, 12, 0);
         item.Children.Add(mark);
         var texts = new StackPanel();
         var name = new TextBlock { Text = WelcomeWords.Get("AccountTitle_" + id), TextWrapping = TextWrapping.Wrap };
         name.SetResourceReference(FrameworkElement.StyleProperty, "BodyStrongTextBlockStyle");
-        PanelPart.Primary(name);
+        Parts.Primary(name);
         AutomationProperties.SetAutomationId(name, "AccountStatus");
         AutomationProperties.SetItemStatus(name, id);
         texts.Children.Add(name);
@@ -1062,9 +1061,9 @@ internal sealed class WelcomeHost
         {
             var alert = Prose(failure, false);
             AutomationProperties.SetLiveSetting(alert, AutomationLiveSetting.Assertive);
-            detail.Children.Add(PanelPart.WarningLine(alert, new(28, 6, 0, 0)));
+            detail.Children.Add(Parts.WarningLine(alert, new(28, 6, 0, 0)));
         }
-        block.Children.Add(PanelPart.Card(detail));
+        block.Children.Add(Parts.Card(detail));
     }
 
     /// <summary>Resource keys and automation item statuses are camelCase; only the first letter is ever lowered.</summary>
@@ -1087,7 +1086,7 @@ internal sealed class WelcomeHost
         {
             _showMe = Button("ShowMe", WelcomeWords.Get("ShowMe"));
             var content = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-            var glyph = PanelPart.Icon(PlayGlyph, 12);
+            var glyph = Parts.Icon(PlayGlyph, 12);
             glyph.Margin = new(0, 0, 8, 0);
             glyph.ClearValue(TextBlock.ForegroundProperty);
             content.Children.Add(glyph);
@@ -1172,10 +1171,10 @@ internal sealed class WelcomeHost
         (string text, string item, char glyph, string tone) = line switch
         {
             WelcomeLineKind.Working => (WelcomeWords.Get("Status_working"), "working", Lock, "TextFillColorSecondaryBrush"),
-            WelcomeLineKind.Done => (DoneLine(), "done", PanelPart.Completed, "SystemFillColorSuccessBrush"),
+            WelcomeLineKind.Done => (DoneLine(), "done", Parts.Completed, "SystemFillColorSuccessBrush"),
             WelcomeLineKind.MenuEmpty => (WelcomeWords.Get("Hint_menuEmpty_" + spoken), "menuEmpty", Info, "TextFillColorSecondaryBrush"),
             WelcomeLineKind.NotListening => (WelcomeWords.Get("Status_notListening"), "notListening", Pointer, "SystemFillColorCautionBrush"),
-            WelcomeLineKind.Hint when _hint is { } hint => (WelcomeWords.Get(hint is DemoHint.WrongSide or DemoHint.MenuEmpty ? $"Hint_{hint.Name}_{spoken}" : $"Hint_{hint.Name}"), hint.Name, PanelPart.Warning, "SystemFillColorCautionBrush"),
+            WelcomeLineKind.Hint when _hint is { } hint => (WelcomeWords.Get(hint is DemoHint.WrongSide or DemoHint.MenuEmpty ? $"Hint_{hint.Name}_{spoken}" : $"Hint_{hint.Name}"), hint.Name, Parts.Warning, "SystemFillColorCautionBrush"),
             _ => (WelcomeWords.Get(kind == DemoKind.DoubleTap ? "Tip_doubleTap" : "Tip_hold"), "tip", Lightbulb, "TextFillColorSecondaryBrush"),
         };
         // Announced only when the line changes, so repeated renders don't flood the reader.
@@ -1184,7 +1183,7 @@ internal sealed class WelcomeHost
         AutomationProperties.SetItemStatus(_status, item);
         _statusGlyph.Text = glyph.ToString();
         _statusGlyph.SetResourceReference(TextBlock.ForegroundProperty, IsContrast ? SystemColors.WindowTextBrushKey : tone);
-        if (changed) PanelPart.Announce(_status);
+        if (changed) Parts.Announce(_status);
         // A finished step drops the drawing's side mark.
         if (_demo.IsStepDone)
             _drawing?.Unmark();
@@ -1232,7 +1231,7 @@ internal sealed class WelcomeHost
     {
         var block = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new(0, top, 0, 0) };
         block.SetResourceReference(FrameworkElement.StyleProperty, "SubtitleTextBlockStyle");
-        PanelPart.Primary(block);
+        Parts.Primary(block);
         AutomationProperties.SetAutomationId(block, "WelcomeTitle");
         AutomationProperties.SetHeadingLevel(block, AutomationHeadingLevel.Level1);
         return block;
@@ -1245,7 +1244,7 @@ internal sealed class WelcomeHost
         if (secondary)
             Secondary(block);
         else
-            PanelPart.Primary(block);
+            Parts.Primary(block);
         return block;
     }
 
@@ -1272,7 +1271,7 @@ internal sealed class WelcomeHost
     {
         var label = new TextBlock { Text = name, FontWeight = System.Windows.FontWeights.SemiBold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
         label.SetResourceReference(FrameworkElement.StyleProperty, "BodyStrongTextBlockStyle");
-        PanelPart.Primary(label);
+        Parts.Primary(label);
         var cap = new System.Windows.Controls.Border { Child = label, BorderThickness = new(1), CornerRadius = new(5), Padding = new(10, 3, 10, 4), VerticalAlignment = VerticalAlignment.Center };
         cap.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, IsContrast ? SystemColors.WindowTextBrushKey : "TextFillColorSecondaryBrush");
         return cap;
