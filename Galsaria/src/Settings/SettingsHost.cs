@@ -120,8 +120,7 @@ sealed class SettingsHost
     void SignedOut(StackPanel pane)
     {
         var status = Id(Parts.Body(SettingsWords.Get("NotSignedIn")), "Account.Status");
-        var button = new System.Windows.Controls.Button { Content = SettingsWords.Get("SignIn") };
-        var signIn = Id(button, "Account.SignIn");
+        var signIn = Id(new System.Windows.Controls.Button { Content = SettingsWords.Get("SignIn") }, "Account.SignIn");
         signIn.Click += (_, _) => _signIn?.Run();
         var column = new StackPanel();
         column.Children.Add(Parts.Row(Parts.Label("", null, status), signIn));
@@ -170,8 +169,7 @@ sealed class SettingsHost
 
         var keys = new StackPanel();
         keys.Children.Add(Parts.Row(Parts.Label(SettingsWords.Get("Passkeys")), Link("Account.ManagePasskeys", SettingsWords.Get("ManagePasskeys"))));
-        var signOutText = new System.Windows.Controls.Button { Content = SettingsWords.Get("SignOut"), Margin = new System.Windows.Thickness(16, 0, 0, 0) };
-        var signOut = Id(signOutText, "Account.SignOut");
+        var signOut = Id(new System.Windows.Controls.Button { Content = SettingsWords.Get("SignOut"), Margin = new System.Windows.Thickness(16, 0, 0, 0) }, "Account.SignOut");
         signOut.Click += (_, _) => SignOut(signOut);
         var links = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
         links.Children.Add(Link("Account.DeleteAccount", SettingsWords.Get("DeleteAccount")));
@@ -244,8 +242,7 @@ sealed class SettingsHost
             var sentence = Id(Parts.Secondary(SettingsWords.Get("StartupOff")), "General.StartupOff");
             var note = Parts.WarningLine(sentence, new System.Windows.Thickness(0, 4, 12, 0));
             note.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-            var open = new System.Windows.Controls.Button { Content = SettingsWords.Get("OpenStartupSettings") };
-            var openButton = Id(open, "General.OpenStartupSettings");
+            var openButton = Id(new System.Windows.Controls.Button { Content = SettingsWords.Get("OpenStartupSettings") }, "General.OpenStartupSettings");
             openButton.Click += (_, _) => Launch("ms-settings:startupapps");
             column.Children.Add(Parts.Row(note, openButton));
         }
@@ -262,8 +259,7 @@ sealed class SettingsHost
 
     System.Windows.Controls.Grid Tour()
     {
-        var button = new System.Windows.Controls.Button { Content = SettingsWords.Get("Welcome") };
-        var welcome = Id(button, "General.Welcome");
+        var welcome = Id(new System.Windows.Controls.Button { Content = SettingsWords.Get("Welcome") }, "General.Welcome");
         AutomationProperties.SetName(welcome, SettingsWords.Get("Welcome"));
         AutomationProperties.SetHelpText(welcome, SettingsWords.Get("TourBody"));
         welcome.Click += (_, _) => _openWelcome();
@@ -277,8 +273,7 @@ sealed class SettingsHost
         // The cast needs the second child of Parts.Label to be the description TextBlock, or it
         // throws.
         Id((System.Windows.Controls.TextBlock)label.Children[1], "General.Version");
-        var button = new System.Windows.Controls.Button { Content = SettingsWords.Get("Copy") };
-        var copy = Id(button, "General.CopyVersion");
+        var copy = Id(new System.Windows.Controls.Button { Content = SettingsWords.Get("Copy") }, "General.CopyVersion");
         AutomationProperties.SetName(copy, SettingsWords.Get("CopyVersion"));
         copy.Click += (_, _) => CopyVersion();
         return Parts.Row(label, copy);
@@ -393,8 +388,7 @@ sealed class SettingsHost
         foreach (var executable in _view.TurnOffIn)
             rows.Children.Add(AppRow(executable));
 
-        var addButton = new System.Windows.Controls.Button();
-        var add = Id(addButton, "General.AddApp");
+        var add = Id(new System.Windows.Controls.Button(), "General.AddApp");
         var text = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         text.Children.Add(new TextBlock { Text = SettingsWords.Get("AddApp"), VerticalAlignment = System.Windows.VerticalAlignment.Center });
         var chevron = Parts.Icon(Parts.ChevronDown, 10);
@@ -1010,8 +1004,7 @@ sealed class SettingsHost
             pausedText = Id(new TextBlock { Text = SettingsWords.Get("Paused") }, "Settings.Paused");
             AutomationProperties.SetHelpText(pausedText, SettingsWords.Get("PausedBody"));
             AutomationProperties.SetLiveSetting(pausedText, AutomationLiveSetting.Polite);
-            var resumeText = new System.Windows.Controls.Button { Content = SettingsWords.Get("Resume") };
-            var resume = Id(resumeText, "Settings.Paused.Resume");
+            var resume = Id(new System.Windows.Controls.Button { Content = SettingsWords.Get("Resume") }, "Settings.Paused.Resume");
             resume.Click += (_, _) => Change(_view with { Paused = false }, p => p.Paused = false, SelectedTab());
             host.Children.Add(Parts.Notice(Parts.Pause, isCritical: false, pausedText, SettingsWords.Get("PausedBody"), resume));
         }
@@ -1019,8 +1012,7 @@ sealed class SettingsHost
         {
             failedText = Id(new TextBlock { Text = SettingsWords.Get("SaveFailed") }, "Settings.SaveFailed");
             AutomationProperties.SetLiveSetting(failedText, AutomationLiveSetting.Assertive);
-            var tryText = new System.Windows.Controls.Button { Content = SettingsWords.Get("TryAgain") };
-            var again = Id(tryText, "Settings.SaveFailed.TryAgain");
+            var again = Id(new System.Windows.Controls.Button { Content = SettingsWords.Get("TryAgain") }, "Settings.SaveFailed.TryAgain");
             again.Click += (_, _) => TryAgain();
             host.Children.Add(Parts.Notice(Parts.Warning, isCritical: true, failedText, null, again));
         }
