@@ -252,10 +252,9 @@ internal static class SentryReporter
 
     private static string? DsnFromAssembly()
     {
-        var attribute = typeof(SentryReporter).Assembly
+        return typeof(SentryReporter).Assembly
             .GetCustomAttributes<AssemblyMetadataAttribute>()
-            .FirstOrDefault(attribute => attribute.Key == "GalsariaSentryDsn");
-        return attribute?.Value;
+            .FirstOrDefault(attribute => attribute.Key == "GalsariaSentryDsn")?.Value;
     }
 
     private sealed class NoReporter : IDisposable

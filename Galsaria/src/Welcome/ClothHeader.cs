@@ -222,13 +222,12 @@ static class ClothHeader
                 new RectangleGeometry(new Rect(0, 0, 18, 4))));
             tile.Children.Add(new GeometryDrawing(new SolidColorBrush(stripe), null,
                 new RectangleGeometry(new Rect(9, 0, 9, 4))));
-            var line = new DrawingBrush(tile)
+            return new DrawingBrush(tile)
             {
                 TileMode = TileMode.Tile,
                 Viewport = new Rect(0, 0, 18, 4),
                 ViewportUnits = BrushMappingMode.Absolute
             };
-            return line;
         }
 
         // Mid stop at 30%, a vertical ramp from the light top to the deep bottom.
