@@ -46,7 +46,7 @@ internal static class ChipDrawing
         var ink = isLined ? look.AccentText : look.Text;
 
         // A null state draws an empty chip at the compact height.
-        var content = state == null ? (UIElement)new Border() :
+        var content = state == null ? new Border() :
             words is null ? Signal(state, ink, motion, stop) : Pill(state, words, ink);
 
         var outline = new Border
@@ -121,7 +121,7 @@ internal static class ChipDrawing
             Width = width,
             Height = height,
             CornerRadius = new CornerRadius(height / 2),
-            Background = new SolidColorBrush(Color.FromArgb((byte)70, 0, 0, 0)),
+            Background = new SolidColorBrush(Color.FromArgb(70, 0, 0, 0)),
             RenderTransform = new TranslateTransform(0, 1.5),
             Effect = new BlurEffect { Radius = 6 },
         });

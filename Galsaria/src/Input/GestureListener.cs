@@ -264,7 +264,7 @@ internal sealed class GestureListener : IDisposable
             "hook.reinstalled",
             [
                 LogField.Of("reason", stalled ? "stall" : "missing_handle"),
-                LogField.Of("gapMs", (long?)gap),
+                LogField.Of("gapMs", gap),
                 LogField.Of("heldBefore", wasInstalled),
                 LogField.Of("heldAfter", this._hook.IsInstalled),
             ]);

@@ -210,7 +210,7 @@ internal sealed class SelectionClipboard(
         log.Write(LogLevel.Info, "clipboard", "paste.focus",
         [
             LogField.Of("verdict", facts is null ? "unknown" : takes ? "takes_paste" : "not_editable"),
-            LogField.Of("controlType", (long?)facts?.ControlType),
+            LogField.Of("controlType", facts?.ControlType),
             LogField.Of("textPattern", facts?.HasTextPattern.ToString()),
             LogField.Of("readOnly", facts?.IsReadOnly?.ToString()),
         ]);
