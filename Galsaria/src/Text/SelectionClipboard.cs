@@ -151,16 +151,16 @@ internal sealed class SelectionClipboard(
         var waited = System.Diagnostics.Stopwatch.StartNew();
         while (SystemClipboard.Sequence == before.Sequence)
         {
-            if (waited.Elapsed > SelectionClipboard.CopyWait)
+            if (waited.Elapsed > CopyWait)
             {
                 // On timeout, Copied is null, so PutBack restores nothing.
                 return new CopyMade(before, null);
             }
 
-            await Task.Delay(SelectionClipboard.CopyPoll).ConfigureAwait(false);
+            await Task.Delay(CopyPoll).ConfigureAwait(false);
         }
 
-        var sequence = await SelectionClipboard.Settled().ConfigureAwait(false);
+        var sequence = await Settled().ConfigureAwait(false);
 
         // An unreadable copy keeps its sequence so PutBack can still restore.
         return new CopyMade(before, clipboard.Read() ?? new Copied(null, [], null, sequence));
