@@ -6,20 +6,12 @@ using Galsaria.Core;
 
 using Thread = System.Threading.Thread;
 
-
-
 namespace Galsaria.Text;
 
-
-
 /// Reads the focused element through UI Automation, for targets the window's class cannot
-
 /// describe: Chromium fields and other web views, where the platform reports the browser rather
-
 /// than the control inside it. Each read runs on a thread of its own in a multithreaded
-
 /// apartment, and only one read runs at a time.
-
 internal sealed class TargetProbe : ITargetProbe
 {
     private int _reading;
@@ -57,9 +49,7 @@ internal sealed class TargetProbe : ITargetProbe
     }
 
     public Task<FocusFacts?> Focus()
-
     {
-
         // Sets and tests in one step, so two callers can never both start a read.
         if (Interlocked.Exchange(ref _reading, 1) == 1)
         {
@@ -87,16 +77,11 @@ internal sealed class TargetProbe : ITargetProbe
             Volatile.Write(ref _reading, 0);
             answer.SetResult(facts);
         })
-
         {
-
             // A background thread, so a hung read does not keep the process alive.
             IsBackground = true,
             Name = "Focus probe"
-
         };
-
-
 
         // UI Automation client calls are made from the MTA, so they do not rely on this thread
         // pumping messages.
@@ -105,10 +90,7 @@ internal sealed class TargetProbe : ITargetProbe
         read.Start();
 
         return answer.Task;
-
     }
-
-
 
     private static FocusFacts? Read()
     {
@@ -128,10 +110,7 @@ internal sealed class TargetProbe : ITargetProbe
         var readOnly = element.GetCurrentPropertyValue(ValuePattern.IsReadOnlyProperty, true) as bool?;
 
         return new FocusFacts(type?.Id ?? 0, hasText, readOnly);
-
     }
-
-
 
     private static PixelBox Box(NativeMethods.NativeRect rect) => new(rect.Left, rect.Top, rect.Right, rect.Bottom);
 }
